@@ -6,9 +6,13 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.IO;
 using log4net;
+using PrireNix.Database;
 using WelmeTia.Omega.Data;
+using WelmeTia.Omega.Data.Events;
 using WelmeTia.Omega.Data.Infrastructure.Configuration;
 using WelmeTia.Omega.Data.Infrastructure.Interfaces;
+using WelmeTia.Omega.Data.Observers;
+using WelmeTia.Omega.Data.Receiving;
 using WelmeTia.Omega.Data.Results;
 
 
@@ -80,6 +84,28 @@ namespace PritaRel.Omega.Data.Service
             // Yields null when no remote board section is configured or it is disabled, so callers
             // must allow for a missing sender.
             return _configuration.RemoteBoard != null && _configuration.RemoteBoard.IsEnabled ? new RemoteBoardResultsSender(_configuration.RemoteBoard, new UdpClient()) : null;
+        }
+
+        private void OnStartService()
+        {
+            // A null connection string lets DalObjects fall back to the app config's dbConnection.
+            var dalObjects = new DalObjects(new DalObjectsSettings { ConnectionString = _configuration.DataConnectionString });
+            var competitionRepository = new OnlineAkCompetitionRepository(dalObjects);
+
+            var processors = new IMessageProcessor[]
+            {
+                new ResultsMessageProcessor(new OnlineAkEventResultRepository(dalObjects), new Ak2EventResultRepository(_configuration), new ResultsMessageFilter(),
+                    new RemoteResultsSender(_configuration.SendRemote, new UdpClient()), _configuration, GetRemoteBoardResultsSender()),
+                new CompetitionProgramMessageProcessor(_configuration, competitionRepository),
+                new StartListMessageProcessor(_configuration, competitionRepository)
+            };
+
+            // The forwarder's endpoints are null while it is disabled, so it is only built when enabled.
+            var observers = _configuration.UdpForwarder.IsEnabled ? new IMessageObserver[] { new UDPForwarderObserver(_configuration) } : null;
+
+            _messageReceiver = new DefaultMessageReceiver(new DefaultMessageParser(), processors, _configuration, observers);
+            _tcpServer = new TcpServer(_configuration, _messageReceiver);
+            _tcpServer.Start();
         }
 
         private void OnStopService()

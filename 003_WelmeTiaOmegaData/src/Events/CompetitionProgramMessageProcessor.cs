@@ -21,7 +21,7 @@ namespace WelmeTia.Omega.Data.Events
             _competitionRepository = competitionRepository;
         }
 
-        public OsvRequestType RequestType => OsvRequestType.GetCompetitionProgram;
+        public OsvRequestType RequestType => OsvRequestType.ProgramOfCompetition;
 
         /// <summary>
         /// Runs lazily: nothing is read from the repository until the caller starts enumerating,

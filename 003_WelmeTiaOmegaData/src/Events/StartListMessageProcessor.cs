@@ -23,7 +23,7 @@ namespace WelmeTia.Omega.Data.Events
             _competitionRepository = competitionRepository;
         }
 
-        public OsvRequestType RequestType => OsvRequestType.GetStartlist;
+        public OsvRequestType RequestType => OsvRequestType.StartList;
         
         /// <summary>
         /// Reads only the first message; any further messages are ignored.

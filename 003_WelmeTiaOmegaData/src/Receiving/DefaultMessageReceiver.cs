@@ -7,6 +7,7 @@ using log4net;
 using WelmeTia.Omega.Data.Infrastructure.Enumerations;
 using WelmeTia.Omega.Data.Infrastructure.Interfaces;
 using WelmeTia.Omega.Data.Infrastructure.Models;
+using WelmeTia.Omega.Data.Protocol;
 
 namespace WelmeTia.Omega.Data.Receiving
 {
@@ -110,7 +111,7 @@ namespace WelmeTia.Omega.Data.Receiving
                 return OsvRequestType.ProgramOfCompetition;
 
             if (ContainsAllMessageTypes(receivedMessages, StartlistMessageTypes))
-                return OsvRequestType.Startlist;
+                return OsvRequestType.StartList;
 
             return null;
         }

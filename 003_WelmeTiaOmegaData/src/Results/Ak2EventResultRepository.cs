@@ -67,7 +67,7 @@ namespace WelmeTia.Omega.Data.Results
                 Log.InfoFormat("AK2 POST RESULT Store results. Status = {0}, Message = {1}, Payload = {2}", apiResult.StatusCode, apiResult.ErrorMessage, apiResult.GetRawStringResponse());
             }
 
-            if (!getProcessedResults || apiResult.ResultType != WebApiResultType.Ok)
+            if (!getProcessedResults || apiResult.ResultType != WebApiResultType.Success)
             {
                 return null;
             }
@@ -130,7 +130,7 @@ namespace WelmeTia.Omega.Data.Results
             var relativeUrl = string.Format("results/v3?onlyUnregistered=false&disciplineIds=[{0}]", disciplineId);
 
             var apiResult = _apiClient.Get(relativeUrl, null, _configuration.Ak2Debug);
-            if (apiResult.ResultType == WebApiResultType.Ok)
+            if (apiResult.ResultType == WebApiResultType.Success)
             {
                 var jsonResult = apiResult.GetJsonObject();
 
@@ -240,7 +240,7 @@ namespace WelmeTia.Omega.Data.Results
             var relativeUrl = "disciplines/?disciplineType=1&disciplineType=3";
 
             var apiResult = _apiClient.Get(relativeUrl, null, _configuration.Ak2Debug);
-            if (apiResult.ResultType == WebApiResultType.Ok)
+            if (apiResult.ResultType == WebApiResultType.Success)
             {
                 var result = apiResult.GetJsonObject();
 

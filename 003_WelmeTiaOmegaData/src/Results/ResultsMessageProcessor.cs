@@ -101,7 +101,7 @@ namespace WelmeTia.Omega.Data.Results
 
         public OsvRequestType RequestType
         {
-            get { return OsvRequestType.NotUsed; }
+            get { return OsvRequestType.Results; }
         }
 
         /// <summary>
