@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using Xunit;
+
+namespace PritaRel.Omega.Data.Tests
+{
+    public class ServiceTests
+    {
+        private static readonly string LogsFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "On line system", "PritaRel", "OmegaData", "Logs");
+
+        [Fact]
+        public void FirstStartSeedsSettingsListensAndClearsOldLogsResumeAndStopFollowTheListener()
+        {
+            Directory.CreateDirectory(LogsFolder);
+            var oldLog = Path.Combine(LogsFolder, "old.log");
+            var newLog = Path.Combine(LogsFolder, "new.log");
+            File.WriteAllText(oldLog, "old");
+            File.SetLastWriteTime(oldLog, DateTime.Now.AddDays(-31));
+            File.WriteAllText(newLog, "new");
+
+            var service = TestService.Start(null);
+            try
+            {
+                Assert.Equal(File.ReadAllText(TestService.DefaultConfigPath), File.ReadAllText(TestService.ConfigPath));
+                using (Omega.Connect(7010)) { }
+                Assert.False(File.Exists(oldLog));
+                Assert.True(File.Exists(newLog));
+
+                Assert.True(service.Resume());
+                using (Omega.Connect(7010)) { }
+            }
+            finally
+            {
+                service.Dispose();
+            }
+
+            Assert.Throws<SocketException>(() => Omega.Connect(7010));
+        }
+
+        [Fact]
+        public void CheckAliveDropsADisconnectedClientAndKeepsReadingALiveOne()
+        {
+            using (TestService.Start(xml => { }))
+            using (var live = Omega.Connect())
+            {
+                var gone = Omega.Connect();
+                var goneEndPoint = gone.Client.LocalEndPoint.ToString();
+                Omega.Send(gone, Omega.Frame("DVXXX", "before"));
+                Assert.True(Omega.WaitFor(() => Log.Has("before")));
+                gone.Close();
+
+                Assert.True(Omega.WaitFor(() => Log.Has("Stopped receiving messages from " + goneEndPoint)));
+                Omega.Send(live, Omega.Frame("DVXXX", "still here"));
+                Assert.True(Omega.WaitFor(() => Log.Has("still here")));
+                Assert.False(Log.Has("Stopped receiving messages from " + live.Client.LocalEndPoint));
+            }
+        }
+
+        [Fact]
+        public void FramesThatFormNoRequestGetNoAnswerAndAreLogged()
+        {
+            using (TestService.Start(xml => { }))
+            using (var client = Omega.Connect())
+            {
+                Omega.Send(client, Omega.Frames(Omega.Frame("DVRCC", "  1  101 1       10.21"), Omega.Frame("DVRFC")));
+
+                Assert.Empty(Omega.Read(client, "none", 700));
+                Assert.True(Log.Has("Unable to find out request type"));
+            }
+        }
+    }
+}
