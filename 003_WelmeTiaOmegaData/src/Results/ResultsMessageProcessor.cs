@@ -222,8 +222,13 @@ namespace WelmeTia.Omega.Data.Results
                 if (message.Type == "DVSNR")
                 {
                     // A DVSNR with no open event only starts one; a DVSNR that arrives while an
-                    // event is open closes that event first.
-                    sendResults = raceIdentificationMsg != null;
+                    // event is open closes that event first, under its own identification.
+                    if (raceIdentificationMsg != null)
+                    {
+                        yield return GetEventOneResultFromReceivedMessages(raceIdentificationMsg, windspeed, competitorResultMsgs, competitorResultThousandsMsgs);
+                        competitorResultMsgs.Clear();
+                    }
+
                     raceIdentificationMsg = message;
                 }
 

@@ -84,9 +84,21 @@ namespace PritaRel.Omega.Data.Tests
             return frames.SelectMany(f => f).ToArray();
         }
 
-        public static TcpClient Connect(int port = TestService.Port)
+        /// <summary>The listener binds on its own thread after Start returns, so a refused connection is tried again for a while.</summary>
+        public static TcpClient Connect(int port = TestService.Port, int timeoutMs = 3000)
         {
-            return new TcpClient("127.0.0.1", port);
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                try
+                {
+                    return new TcpClient("127.0.0.1", port);
+                }
+                catch (SocketException) when (watch.ElapsedMilliseconds < timeoutMs)
+                {
+                    Thread.Sleep(20);
+                }
+            }
         }
 
         public static void Send(TcpClient client, byte[] data)
@@ -170,6 +182,27 @@ namespace PritaRel.Omega.Data.Tests
         public static bool Has(string text)
         {
             return Appender.GetEvents().Any(e => e.RenderedMessage.Contains(text));
+        }
+    }
+}
+
+namespace PritaRel.Omega.Data.Tests
+{
+    /// <summary>The stand-ins from stubs/, started once on the test ports.</summary>
+    internal static class Stands
+    {
+        public static readonly Stubs.Competition Competition = Stubs.Competition.Load(Stubs.Competition.DefaultPath);
+
+        private static readonly Lazy<Stubs.Ak2Server> Ak2Server = new Lazy<Stubs.Ak2Server>(() =>
+        {
+            var server = new Stubs.Ak2Server(Competition, 5081);
+            server.Start();
+            return server;
+        });
+
+        public static Stubs.Ak2Server Ak2
+        {
+            get { return Ak2Server.Value; }
         }
     }
 }

@@ -36,7 +36,7 @@ namespace PritaRel.Omega.Data.Tests
                 service.Dispose();
             }
 
-            Assert.Throws<SocketException>(() => Omega.Connect(7010));
+            Assert.Throws<SocketException>(() => Omega.Connect(7010, 0));
         }
 
         [Fact]
