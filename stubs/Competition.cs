@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace Stubs
 {
-    public class Competition
+    internal class Competition
     {
         public List<CompetitionEvent> Events { get; set; }
 
@@ -22,7 +22,7 @@ namespace Stubs
         }
     }
 
-    public class CompetitionEvent
+    internal class CompetitionEvent
     {
         public int Id { get; set; }
         public string CameraId { get; set; }
@@ -35,7 +35,7 @@ namespace Stubs
         public List<Competitor> Competitors { get; set; }
     }
 
-    public class Competitor
+    internal class Competitor
     {
         public int Id { get; set; }
         public string Bib { get; set; }

@@ -20,9 +20,9 @@ namespace Stubs
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, Ranking> _rankings = new Dictionary<string, Ranking>();
 
-        public Ak2Server(Competition competition, int port)
+        public Ak2Server(string competitionFile, int port)
         {
-            _competition = competition;
+            _competition = Competition.Load(competitionFile);
             _listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/api/", port));
         }
 

@@ -9,8 +9,7 @@ namespace Stubs
         private static void Main(string[] args)
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 5080;
-            var competition = Competition.Load(args.Length > 1 ? args[1] : Competition.DefaultPath);
-            new Ak2Server(competition, port).Start();
+            new Ak2Server(args.Length > 1 ? args[1] : Competition.DefaultPath, port).Start();
             Console.WriteLine("AK2 stand-in listening on http://127.0.0.1:{0}/api", port);
             Thread.Sleep(Timeout.Infinite);
         }

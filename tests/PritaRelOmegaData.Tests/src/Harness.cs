@@ -191,7 +191,7 @@ namespace PritaRel.Omega.Data.Tests
     /// <summary>The stand-ins from stubs/, started once on the test ports.</summary>
     internal static class Stands
     {
-        public static readonly Stubs.Competition Competition = Stubs.Competition.Load(Stubs.Competition.DefaultPath);
+        private static readonly string Competition = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "competition.json");
 
         private static readonly Lazy<Stubs.Ak2Server> Ak2Server = new Lazy<Stubs.Ak2Server>(() =>
         {
@@ -203,6 +203,18 @@ namespace PritaRel.Omega.Data.Tests
         public static Stubs.Ak2Server Ak2
         {
             get { return Ak2Server.Value; }
+        }
+
+        private static readonly Lazy<Stubs.TdsServer> SqlServer = new Lazy<Stubs.TdsServer>(() =>
+        {
+            var server = new Stubs.TdsServer(new Stubs.OnlineAkDatabase(Competition), 14331);
+            server.Start();
+            return server;
+        });
+
+        public static Stubs.TdsServer Sql
+        {
+            get { return SqlServer.Value; }
         }
     }
 }

@@ -1,0 +1,119 @@
+// Part of the SQL Server stand-in (not the real OnlineAk database): the three stored procedures
+// the service calls, over the competition in stubs/competition.json, with the stored results
+// kept in memory.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Stubs
+{
+    public class OnlineAkDatabase
+    {
+        private static readonly string[] EventColumns = { "IDEvent", "DateTime", "Distance", "Title", "Sponsor", "Day" };
+        private static readonly SqlType[] EventTypes = { SqlType.Int, SqlType.DateTime, SqlType.Int, SqlType.NVarChar, SqlType.NVarChar, SqlType.Int };
+
+        private static readonly string[] CompetitorColumns = { "CompetitorId", "Lane", "BIB", "FirstName", "LastName", "Nation", "TVName" };
+        private static readonly SqlType[] CompetitorTypes = { SqlType.Int, SqlType.Int, SqlType.NVarChar, SqlType.NVarChar, SqlType.NVarChar, SqlType.NVarChar, SqlType.NVarChar };
+
+        private static readonly string[] ResultColumns =
+        {
+            "PersonalId", "TimeTableId", "Place", "BIB", "ClubOrCountry", "FirstName", "LastName", "Lane", "Born", "Result", "Points", "Reaction",
+            "Qualify", "Record", "RelayMembers", "PersonalBest", "SeasonBest", "QualifyBest", "RelayLabel", "Status", "StartCardType", "Result2"
+        };
+
+        private static readonly string[] Statuses = { "DNS", "DNF", "DQ", "NM" };
+
+        private readonly Competition _competition;
+
+        /// <summary>Per event id, the stored result rows (Place, Lane, BIB, Mark) by BIB.</summary>
+        private readonly Dictionary<int, Dictionary<string, object[]>> _results = new Dictionary<int, Dictionary<string, object[]>>();
+
+        public OnlineAkDatabase(string competitionFile)
+        {
+            _competition = Competition.Load(competitionFile);
+        }
+
+        public void Call(string procedure, IDictionary<string, object> parameters, TdsWriter answer)
+        {
+            switch (procedure.ToLowerInvariant())
+            {
+                case "dbo.omega_gettimetable":
+                    answer.ResultSet(EventColumns, EventTypes, _competition.Events.Select(EventRow).ToList());
+                    break;
+                case "dbo.omega_getstartlist":
+                    var competition = GetEvent(parameters["@EventId"]);
+                    answer.ResultSet(EventColumns, EventTypes, new[] { EventRow(competition) });
+                    answer.ResultSet(CompetitorColumns, CompetitorTypes, competition.Competitors
+                        .Select(c => new object[] { c.Id, c.Lane, c.Bib, c.FirstName, c.LastName, c.Nation, c.TvName }).ToList());
+                    break;
+                case "dbo.omega_storeeventresults":
+                    StoreEventResults(GetEvent(parameters["@EventId"]), parameters["@OsvResultTable"] as List<object[]>, true.Equals(parameters["@GetResults"]), answer);
+                    break;
+                default:
+                    throw new DatabaseError(2812, "Could not find stored procedure '" + procedure + "'.");
+            }
+        }
+
+        private CompetitionEvent GetEvent(object id)
+        {
+            var competition = _competition.Events.FirstOrDefault(e => e.Id.ToString() == Convert.ToString(id));
+            if (competition == null)
+            {
+                throw new DatabaseError(50000, "Event '" + id + "' does not exist.");
+            }
+
+            return competition;
+        }
+
+        private static object[] EventRow(CompetitionEvent e)
+        {
+            return new object[] { e.Id, e.DateTime, e.Distance, e.Title, e.Sponsor, e.Day };
+        }
+
+        /// <summary>
+        /// Stores each row by BIB, a row with Delete set removing that BIB's result; with
+        /// getResults, answers the event's results joined with its competitors, by place.
+        /// </summary>
+        private void StoreEventResults(CompetitionEvent competition, List<object[]> rows, bool getResults, TdsWriter answer)
+        {
+            List<object[]> stored;
+            lock (_results)
+            {
+                Dictionary<string, object[]> results;
+                if (!_results.TryGetValue(competition.Id, out results))
+                {
+                    _results[competition.Id] = results = new Dictionary<string, object[]>();
+                }
+
+                foreach (var row in rows ?? new List<object[]>())
+                {
+                    var bib = (string)row[2];
+                    if (true.Equals(row[4])) results.Remove(bib);
+                    else results[bib] = row;
+                }
+
+                stored = results.Values.ToList();
+            }
+
+            if (!getResults)
+            {
+                return;
+            }
+
+            var resultRows = stored.OrderBy(r => { int place; return int.TryParse((string)r[0], out place) ? place : int.MaxValue; }).Select(r =>
+            {
+                var c = competition.Competitors.FirstOrDefault(x => x.Bib == (string)r[2]) ?? new Competitor();
+                var mark = (string)r[3];
+                var status = Statuses.Contains(mark) ? mark : null;
+                return new object[]
+                {
+                    c.Id, competition.Id, r[0], r[2], c.Club, c.FirstName, c.LastName, r[1], null, mark, null, null,
+                    null, null, null, null, null, null, null, status, null, null
+                };
+            }).ToList();
+
+            var types = ResultColumns.Select(n => n == "PersonalId" || n == "TimeTableId" || n == "StartCardType" ? SqlType.Int : SqlType.NVarChar).ToArray();
+            answer.ResultSet(ResultColumns, types, resultRows);
+        }
+    }
+}
