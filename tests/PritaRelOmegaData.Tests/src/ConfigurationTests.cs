@@ -49,6 +49,7 @@ namespace PritaRel.Omega.Data.Tests
             xml.Save(TestService.ConfigPath);
 
             var config = DefaultConfiguration.LoadFromProgramData(TestService.DefaultConfigPath);
+            File.Delete(TestService.ConfigPath);
 
             Assert.Equal(7120, config.TcpListenPort);
             Assert.Equal("Ak2", config.DataSourceType);

@@ -64,6 +64,7 @@ namespace PritaRel.Omega.Data.Tests
         public new void Dispose()
         {
             OnStop();
+            File.Delete(ConfigPath);
         }
     }
 

@@ -83,7 +83,7 @@ namespace PritaRel.Omega.Data.Tests
             }
         }
 
-        private static Action<System.Xml.Linq.XDocument> SendRemote = xml =>
+        private static readonly Action<System.Xml.Linq.XDocument> SendRemote = xml =>
         {
             xml.Set("sendRemote", "IsEnabled", "true");
             xml.Set("sendRemote", "RemotePort", "7111");

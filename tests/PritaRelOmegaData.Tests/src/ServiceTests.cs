@@ -34,6 +34,7 @@ namespace PritaRel.Omega.Data.Tests
             finally
             {
                 service.Dispose();
+                File.Delete(newLog);
             }
 
             Assert.Throws<SocketException>(() => Omega.Connect(7010, 0));
