@@ -9,6 +9,9 @@ namespace Stubs
 {
     internal class Competition
     {
+        /// <summary>Marks that stand for a status instead of a result, in AK2's code order (1 to 4).</summary>
+        public static readonly string[] Statuses = { "DNS", "DNF", "DQ", "NM" };
+
         public List<CompetitionEvent> Events { get; set; }
 
         public static string DefaultPath

@@ -14,8 +14,6 @@ namespace Stubs
 {
     public class Ak2Server : IDisposable
     {
-        private static readonly string[] StatusResults = { "DNS", "DNF", "DQ", "NM" };
-
         private readonly Competition _competition;
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, Ranking> _rankings = new Dictionary<string, Ranking>();
@@ -148,7 +146,7 @@ namespace Stubs
             foreach (var row in ranking.Rows)
             {
                 var competitor = discipline.Competitors.FirstOrDefault(c => c.Bib == row.Bib.ToString()) ?? new Competitor();
-                var status = Array.IndexOf(StatusResults, row.Result);
+                var status = Array.IndexOf(Competition.Statuses, row.Result);
                 yield return new JObject
                 {
                     ["id"] = competitor.Id,

@@ -21,8 +21,6 @@ namespace Stubs
             "Qualify", "Record", "RelayMembers", "PersonalBest", "SeasonBest", "QualifyBest", "RelayLabel", "Status", "StartCardType", "Result2"
         };
 
-        private static readonly string[] Statuses = { "DNS", "DNF", "DQ", "NM" };
-
         private readonly Competition _competition;
 
         /// <summary>Per event id, the stored result rows (Place, Lane, BIB, Mark) by BIB.</summary>
@@ -104,7 +102,7 @@ namespace Stubs
             {
                 var c = competition.Competitors.FirstOrDefault(x => x.Bib == (string)r[2]) ?? new Competitor();
                 var mark = (string)r[3];
-                var status = Statuses.Contains(mark) ? mark : null;
+                var status = Competition.Statuses.Contains(mark) ? mark : null;
                 return new object[]
                 {
                     c.Id, competition.Id, r[0], r[2], c.Club, c.FirstName, c.LastName, r[1], null, mark, null, null,
