@@ -1,9 +1,10 @@
 // Part of the SQL Server stand-in (not the real OnlineAk database): the three stored procedures
 // the service calls, over the competition in stubs/competition.json, with the stored results
-// kept in memory.
+// kept in memory, with transactions that undo what they stored when rolled back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace Stubs
 {
@@ -21,6 +22,8 @@ namespace Stubs
             "Qualify", "Record", "RelayMembers", "PersonalBest", "SeasonBest", "QualifyBest", "RelayLabel", "Status", "StartCardType", "Result2"
         };
 
+        private static long _lastDescriptor;
+
         private readonly Competition _competition;
 
         /// <summary>Per event id, the stored result rows (Place, Lane, BIB, Mark) by BIB.</summary>
@@ -31,7 +34,33 @@ namespace Stubs
             _competition = Competition.Load(competitionFile);
         }
 
-        public void Call(string procedure, IDictionary<string, object> parameters, TdsWriter answer)
+        /// <summary>A connection's open transaction: its descriptor, and how to undo what it stored, latest first.</summary>
+        public class Transaction
+        {
+            public readonly long Descriptor = Interlocked.Increment(ref _lastDescriptor);
+            public readonly Stack<Action> Undo = new Stack<Action>();
+        }
+
+        public Transaction Begin()
+        {
+            return new Transaction();
+        }
+
+        public void Commit(Transaction transaction)
+        {
+            transaction.Undo.Clear();
+        }
+
+        public void Rollback(Transaction transaction)
+        {
+            lock (_results)
+            {
+                while (transaction.Undo.Count > 0) transaction.Undo.Pop()();
+            }
+        }
+
+        /// <summary>Runs a procedure, inside the transaction when it is not null.</summary>
+        public void Call(string procedure, IDictionary<string, object> parameters, Transaction transaction, TdsWriter answer)
         {
             switch (procedure.ToLowerInvariant())
             {
@@ -39,17 +68,29 @@ namespace Stubs
                     answer.ResultSet(EventColumns, EventTypes, _competition.Events.Select(EventRow).ToList());
                     break;
                 case "dbo.omega_getstartlist":
-                    var competition = GetEvent(parameters["@EventId"]);
+                    var competition = GetEvent(Parameter(parameters, procedure, "@EventId"));
                     answer.ResultSet(EventColumns, EventTypes, new[] { EventRow(competition) });
                     answer.ResultSet(CompetitorColumns, CompetitorTypes, competition.Competitors
                         .Select(c => new object[] { c.Id, c.Lane, c.Bib, c.FirstName, c.LastName, c.Nation, c.TvName }).ToList());
                     break;
                 case "dbo.omega_storeeventresults":
-                    StoreEventResults(GetEvent(parameters["@EventId"]), parameters["@OsvResultTable"] as List<object[]>, true.Equals(parameters["@GetResults"]), answer);
+                    StoreEventResults(GetEvent(Parameter(parameters, procedure, "@EventId")), Parameter(parameters, procedure, "@OsvResultTable") as List<object[]>,
+                        true.Equals(Parameter(parameters, procedure, "@GetResults")), transaction, answer);
                     break;
                 default:
                     throw new DatabaseError(2812, "Could not find stored procedure '" + procedure + "'.");
             }
+        }
+
+        private static object Parameter(IDictionary<string, object> parameters, string procedure, string name)
+        {
+            object value;
+            if (!parameters.TryGetValue(name, out value))
+            {
+                throw new DatabaseError(201, "Procedure or function '" + procedure + "' expects parameter '" + name + "', which was not supplied.");
+            }
+
+            return value;
         }
 
         private CompetitionEvent GetEvent(object id)
@@ -70,9 +111,10 @@ namespace Stubs
 
         /// <summary>
         /// Stores each row by BIB, a row with Delete set removing that BIB's result; with
-        /// getResults, answers the event's results joined with its competitors, by place.
+        /// getResults, answers the event's results joined with its competitors, by place. Inside a
+        /// transaction, each change also leaves how to undo it.
         /// </summary>
-        private void StoreEventResults(CompetitionEvent competition, List<object[]> rows, bool getResults, TdsWriter answer)
+        private void StoreEventResults(CompetitionEvent competition, List<object[]> rows, bool getResults, Transaction transaction, TdsWriter answer)
         {
             List<object[]> stored;
             lock (_results)
@@ -86,6 +128,17 @@ namespace Stubs
                 foreach (var row in rows ?? new List<object[]>())
                 {
                     var bib = (string)row[2];
+                    object[] previous;
+                    results.TryGetValue(bib, out previous);
+                    if (transaction != null)
+                    {
+                        transaction.Undo.Push(() =>
+                        {
+                            if (previous == null) results.Remove(bib);
+                            else results[bib] = previous;
+                        });
+                    }
+
                     if (true.Equals(row[4])) results.Remove(bib);
                     else results[bib] = row;
                 }

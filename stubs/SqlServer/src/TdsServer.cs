@@ -1,12 +1,14 @@
 // Stand-in for SQL Server (not the real server): a TDS listener on 127.0.0.1 that SqlClient logs
 // in to without encryption and calls the OnlineAk stored procedures on; OnlineAkDatabase answers
-// them. It reads PRELOGIN, LOGIN7 and RPC requests and writes the tokens SqlClient reads back.
+// them. It reads PRELOGIN, LOGIN7, RPC, SQL batch and transaction manager requests and writes the
+// tokens SqlClient reads back; any other request gets an error.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Stubs
@@ -14,7 +16,7 @@ namespace Stubs
     public class TdsServer : IDisposable
     {
         private const int PacketSize = 4096;
-        private const byte PreLogin = 0x12, Login7 = 0x10, Rpc = 0x03, ServerMessage = 0x04;
+        private const byte PreLogin = 0x12, Login7 = 0x10, Rpc = 0x03, SqlBatch = 0x01, TransactionManager = 0x0E, ServerMessage = 0x04;
 
         private readonly OnlineAkDatabase _database;
         private readonly TcpListener _listener;
@@ -56,6 +58,8 @@ namespace Stubs
             using (client)
             using (var stream = client.GetStream())
             {
+                // The connection's open transaction, rolled back when the connection ends with it.
+                OnlineAkDatabase.Transaction transaction = null;
                 try
                 {
                     byte type;
@@ -64,11 +68,18 @@ namespace Stubs
                     {
                         if (type == PreLogin) Send(stream, PreLoginAnswer());
                         else if (type == Login7) Send(stream, LoginAnswer());
-                        else if (type == Rpc) Send(stream, Call(message));
+                        else if (type == Rpc) Send(stream, Call(message, transaction));
+                        else if (type == SqlBatch) Send(stream, Batch(message, transaction));
+                        else if (type == TransactionManager) Send(stream, Transact(message, ref transaction));
+                        else Send(stream, Failure(new TdsWriter(), new DatabaseError(50000, "The stand-in does not serve TDS requests of type 0x" + type.ToString("X2") + "."), "", 0xFD).ToArray());
                     }
                 }
                 catch (IOException)
                 {
+                }
+                finally
+                {
+                    if (transaction != null) _database.Rollback(transaction);
                 }
             }
         }
@@ -161,7 +172,7 @@ namespace Stubs
             return w.ToArray();
         }
 
-        private byte[] Call(byte[] message)
+        private byte[] Call(byte[] message, OnlineAkDatabase.Transaction transaction)
         {
             var r = new TdsReader(message);
             r.Skip((int)r.UInt() - 4);
@@ -176,21 +187,79 @@ namespace Stubs
                 parameters[name] = r.Value(r.TypeInfo());
             }
 
+            return Run(procedure, parameters, transaction, 0xFE);
+        }
+
+        /// <summary>
+        /// A batch whose text is a procedure name, with or without a leading EXEC, runs that
+        /// procedure with no parameters, as SQL Server does; other text is an unknown procedure.
+        /// </summary>
+        private byte[] Batch(byte[] message, OnlineAkDatabase.Transaction transaction)
+        {
+            var r = new TdsReader(message);
+            var headers = (int)r.UInt();
+            r.Skip(headers - 4);
+            var text = Regex.Replace(r.Unicode((message.Length - headers) / 2).Trim(), @"^exec\s+", "", RegexOptions.IgnoreCase);
+            return Run(text, new Dictionary<string, object>(), transaction, 0xFD);
+        }
+
+        /// <summary>The procedure's result sets, RETURNSTATUS and a final DONE (done token), or its error.</summary>
+        private byte[] Run(string procedure, IDictionary<string, object> parameters, OnlineAkDatabase.Transaction transaction, byte done)
+        {
             var w = new TdsWriter();
             try
             {
-                _database.Call(procedure, parameters, w);
+                _database.Call(procedure, parameters, transaction, w);
                 w.Byte(0x79).Int(0);
-                w.Done(0xFE, 0, 0xC1, 0);
+                w.Done(done, 0, 0xC1, 0);
             }
             catch (DatabaseError error)
             {
-                var e = new TdsWriter().Int(error.Number).Byte(1).Byte(16).UsVarChar(error.Message).BVarChar("OnlineAk stand-in").BVarChar(procedure).Int(1);
-                w.Token(0xAA, e);
-                w.Done(0xFE, 0x0002, 0xC1, 0);
+                // A batch's error names no procedure.
+                Failure(w, error, done == 0xFE ? procedure : "", done);
             }
 
             return w.ToArray();
+        }
+
+        /// <summary>
+        /// Begin, commit or rollback of the connection's transaction: an ENVCHANGE with the
+        /// transaction descriptor (new on begin, old on commit and rollback), then DONE.
+        /// </summary>
+        private byte[] Transact(byte[] message, ref OnlineAkDatabase.Transaction transaction)
+        {
+            var r = new TdsReader(message);
+            r.Skip((int)r.UInt() - 4);
+            var request = r.UShort();
+            var w = new TdsWriter();
+            if (request == 5)
+            {
+                transaction = _database.Begin();
+                w.Token(0xE3, new TdsWriter().Byte(8).Byte(8).Long(transaction.Descriptor).Byte(0));
+            }
+            else if ((request == 7 || request == 8) && transaction != null)
+            {
+                if (request == 7) _database.Commit(transaction);
+                else _database.Rollback(transaction);
+                w.Token(0xE3, new TdsWriter().Byte(request + 2).Byte(0).Byte(8).Long(transaction.Descriptor));
+                transaction = null;
+            }
+            else
+            {
+                var error = request == 7 || request == 8
+                    ? new DatabaseError(request == 7 ? 3902 : 3903, "The " + (request == 7 ? "COMMIT" : "ROLLBACK") + " TRANSACTION request has no corresponding BEGIN TRANSACTION.")
+                    : new DatabaseError(50000, "The stand-in does not serve transaction manager request " + request + ".");
+                return Failure(w, error, "", 0xFD).ToArray();
+            }
+
+            return w.Done(0xFD, 0, 0, 0).ToArray();
+        }
+
+        /// <summary>An ERROR token for the error, then the done token with its error bit.</summary>
+        private static TdsWriter Failure(TdsWriter w, DatabaseError error, string procedure, byte done)
+        {
+            var e = new TdsWriter().Int(error.Number).Byte(1).Byte(16).UsVarChar(error.Message).BVarChar("OnlineAk stand-in").BVarChar(procedure).Int(1);
+            return w.Token(0xAA, e).Done(done, 0x0002, 0xC1, 0);
         }
     }
 
@@ -232,6 +301,7 @@ namespace Stubs
         public TdsWriter Bytes(params byte[] value) { _writer.Write(value); return this; }
         public TdsWriter UShort(int value) { _writer.Write((ushort)value); return this; }
         public TdsWriter Int(int value) { _writer.Write(value); return this; }
+        public TdsWriter Long(long value) { _writer.Write(value); return this; }
         public TdsWriter BigEndianUShort(int value) { return Byte(value >> 8).Byte(value); }
         public TdsWriter BVarChar(string value) { return Byte(value.Length).Bytes(Encoding.Unicode.GetBytes(value)); }
         public TdsWriter UsVarChar(string value) { return UShort(value.Length).Bytes(Encoding.Unicode.GetBytes(value)); }
@@ -245,9 +315,7 @@ namespace Stubs
 
         public TdsWriter Done(byte token, int status, int command, long rows)
         {
-            Byte(token).UShort(status).UShort(command);
-            _writer.Write(rows);
-            return this;
+            return Byte(token).UShort(status).UShort(command).Long(rows);
         }
 
         /// <summary>COLMETADATA, a ROW per row and DONEINPROC: one result set of a procedure.</summary>

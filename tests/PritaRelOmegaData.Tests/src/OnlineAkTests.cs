@@ -1,14 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using Microsoft.SqlServer.Server;
 using PrireNix.Database;
 using WelmeTia.Omega.Data.Events;
 using WelmeTia.Omega.Data.Infrastructure.Configuration;
 using WelmeTia.Omega.Data.Infrastructure.Interfaces;
 using WelmeTia.Omega.Data.Models.Events;
+using WelmeTia.Omega.Data.Models.Results;
 using WelmeTia.Omega.Data.Receiving;
 using WelmeTia.Omega.Data.Results;
 using Xunit;
@@ -133,6 +136,39 @@ namespace PritaRel.Omega.Data.Tests
             CompetitionProgramItem programItem;
             var error = Assert.Throws<DatabaseException>(() => new OnlineAkCompetitionRepository(dalObjects).GetSartList(99999, out programItem));
             Assert.IsType<SqlException>(error.InnerException);
+        }
+
+        [Fact]
+        public void TransactionKeepsWhatItStoredOnlyWhenCommitted()
+        {
+            Assert.NotNull(Stands.Sql);
+            var dalObjects = new DalObjects();
+            var row = new SqlDataRecord(new SqlMetaData("Place", SqlDbType.VarChar, 20), new SqlMetaData("Lane", SqlDbType.VarChar, 20),
+                new SqlMetaData("BIB", SqlDbType.VarChar, 20), new SqlMetaData("Mark", SqlDbType.VarChar, 20), new SqlMetaData("Delete", SqlDbType.Bit));
+            row.SetValues("1", "4", "104", "10.12", false);
+            Func<object, SqlParameter[]> parameters = table => new[]
+            {
+                new SqlParameter("@EventId", SqlDbType.VarChar) { Value = "10001" }, new SqlParameter("@OsvResultTable", SqlDbType.Structured) { Value = table },
+                new SqlParameter("@GetResults", SqlDbType.Bit) { Value = true }
+            };
+            Func<DalTransaction, IEnumerable<string>> bibs = transaction =>
+            {
+                IList<PersonalResult> results;
+                dalObjects.GetItems(transaction, "dbo.omega_StoreEventResults", parameters(null), () => new PersonalResult(), out results);
+                return results.Select(r => r.BIB);
+            };
+
+            foreach (var commit in new[] { false, true })
+            {
+                using (var transaction = DalTransaction.Begin())
+                {
+                    dalObjects.CRUD(transaction, "dbo.omega_StoreEventResults", parameters(new[] { row }));
+                    Assert.Contains("104", bibs(transaction));
+                    if (commit) transaction.Commit();
+                }
+
+                Assert.Equal(commit, bibs(null).Contains("104"));
+            }
         }
     }
 }
