@@ -223,13 +223,7 @@ namespace WelmeTia.Omega.Data.Results
                 {
                     // A DVSNR with no open event only starts one; a DVSNR that arrives while an
                     // event is open closes that event first, under its own identification.
-                    if (raceIdentificationMsg != null)
-                    {
-                        yield return GetEventOneResultFromReceivedMessages(raceIdentificationMsg, windspeed, competitorResultMsgs, competitorResultThousandsMsgs);
-                        competitorResultMsgs.Clear();
-                    }
-
-                    raceIdentificationMsg = message;
+                    sendResults = raceIdentificationMsg != null;
                 }
 
                 if (message.Type == "DVRWM")
@@ -259,6 +253,12 @@ namespace WelmeTia.Omega.Data.Results
                     yield return GetEventOneResultFromReceivedMessages(raceIdentificationMsg, windspeed, competitorResultMsgs, competitorResultThousandsMsgs);
                     competitorResultMsgs.Clear();
                     raceIdentificationMsg = null;
+                }
+
+                if (message.Type == "DVSNR")
+                {
+                    // Started only after the open event, if any, has been sent above.
+                    raceIdentificationMsg = message;
                 }
             }
         }
