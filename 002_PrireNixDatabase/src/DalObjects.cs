@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -36,9 +37,9 @@ namespace PrireNix.Database
 		private readonly object _objectColumnsLocker = new object();
 		/// <summary>
 		/// Cache of column setters keyed by the resolved source type. Reads happen outside the
-		/// lock, and writes are double-checked inside it.
+		/// lock, which a concurrent dictionary allows, and writes are double-checked inside it.
 		/// </summary>
-		private readonly IDictionary<Type, ColumnSetterPair[]> _objectColumns = new Dictionary<Type, ColumnSetterPair[]>();
+		private readonly IDictionary<Type, ColumnSetterPair[]> _objectColumns = new ConcurrentDictionary<Type, ColumnSetterPair[]>();
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="DalObjects"/> class.
@@ -108,8 +109,6 @@ namespace PrireNix.Database
 					}
 				}
 
-				// Setter is null when the property has no public setter, for example a non-public
-				// set accessor.
 				column.Setter(entity, tmp);
 			}
 		}
@@ -175,7 +174,9 @@ namespace PrireNix.Database
 		/// </summary>
 		private static GenericSetter CreateSetMethod(PropertyInfo propertyInfo)
 		{
-			var setMethod = propertyInfo.GetSetMethod();
+			// A non-public set accessor is taken too, since the column filter keeps every writable
+			// property.
+			var setMethod = propertyInfo.GetSetMethod(true);
 			if (setMethod == null) return null;
 
 			var arguments = new[] { typeof(object), typeof(object) };
@@ -422,8 +423,10 @@ namespace PrireNix.Database
 				using (var myReader = myCommand.ExecuteReader())
 				{
 					items = GetItems(myReader, typeFactory);
-					// The owned connection is closed early here. The finally block still disposes
-					// it, which is harmless.
+					// The return value arrives after the rows, so the reader is closed before it is
+					// read, with or without a transaction. The owned connection is closed early too;
+					// the finally block still disposes it, which is harmless.
+					myReader.Close();
 					if (closeConn) conn.Close();
 					return retVal.Value;
 				}
@@ -619,6 +622,7 @@ namespace PrireNix.Database
 			}
 			catch (InvalidOperationException ex)
 			{
+				if (closeConn && conn != null) conn.Dispose();
 				throw new DatabaseException("GetReader", ex)
 				{
 					CommandText = commandText
@@ -626,6 +630,7 @@ namespace PrireNix.Database
 			}
 			catch (SqlException ex)
 			{
+				if (closeConn && conn != null) conn.Dispose();
 				throw new DatabaseException("GetReader", ex)
 				{
 					CommandText = commandText
@@ -683,6 +688,7 @@ namespace PrireNix.Database
 			}
 			catch (InvalidOperationException ex)
 			{
+				if (closeConn && conn != null) conn.Dispose();
 				throw new DatabaseException("GetReader", ex)
 				{
 					CommandText = commandText,
@@ -691,6 +697,7 @@ namespace PrireNix.Database
 			}
 			catch (SqlException ex)
 			{
+				if (closeConn && conn != null) conn.Dispose();
 				throw new DatabaseException("ExecuteReader", ex)
 				{
 					CommandText = commandText,

@@ -73,11 +73,19 @@ namespace PrireNix.Database
 		public static DalTransaction Begin(IsolationLevel isolationLevel)
 		{
 			// Opens a new connection to the configured dbConnection, which this transaction owns
-			// and closes on Dispose.
+			// and closes on Dispose, or at once when the transaction cannot be started.
 			var connection = Database.GetConnection();
-			connection.Open();
-			var transaction = connection.BeginTransaction(isolationLevel);
-			return new DalTransaction(transaction, true);
+			try
+			{
+				connection.Open();
+				var transaction = connection.BeginTransaction(isolationLevel);
+				return new DalTransaction(transaction, true);
+			}
+			catch
+			{
+				connection.Dispose();
+				throw;
+			}
 		}
 
 		///<summary>

@@ -120,6 +120,12 @@ namespace PritaRel.Omega.Data.Tests
             }
         }
 
+        private class SponsorItem
+        {
+            [Column]
+            public string Sponsor { get; private set; }
+        }
+
         [Fact]
         public void DalObjectsLeavesNullColumnsAndReportsMissingColumnsAndProcedureErrors()
         {
@@ -129,6 +135,9 @@ namespace PritaRel.Omega.Data.Tests
             IList<CompetitionProgramItem> items;
             dalObjects.GetItems("dbo.omega_GetTimeTable", () => new CompetitionProgramItem { Sponsor = "kept" }, out items);
             Assert.Equal(new[] { "Prague Energy", "kept", "City of Prague" }, items.Select(i => i.Sponsor));
+            IList<SponsorItem> sponsors;
+            dalObjects.GetItems("dbo.omega_GetTimeTable", () => new SponsorItem(), out sponsors);
+            Assert.Equal("Prague Energy", sponsors[0].Sponsor);
 
             IList<StartListItem> wrongItems;
             Assert.Throws<PropertyResultNotFoundException>(() => dalObjects.GetItems("dbo.omega_GetTimeTable", () => new StartListItem(), out wrongItems));
@@ -136,6 +145,15 @@ namespace PritaRel.Omega.Data.Tests
             CompetitionProgramItem programItem;
             var error = Assert.Throws<DatabaseException>(() => new OnlineAkCompetitionRepository(dalObjects).GetSartList(99999, out programItem));
             Assert.IsType<SqlException>(error.InnerException);
+
+            // A call that fails after opening its own connection gives it back, so a pool of one
+            // serves the next call.
+            var onePool = new DalObjects(new DalObjectsSettings { ConnectionString = "Server=127.0.0.1,14331;User Id=omega;Password=omega;Max Pool Size=1;Connect Timeout=2" });
+            for (var i = 0; i < 2; i++)
+            {
+                Assert.Contains("CommandText", Assert.Throws<DatabaseException>(() => onePool.GetReader("")).InnerException.Message);
+                Assert.Contains("CommandText", Assert.Throws<DatabaseException>(() => onePool.ExecuteReader("", null, r => { })).InnerException.Message);
+            }
         }
 
         [Fact]
@@ -154,7 +172,7 @@ namespace PritaRel.Omega.Data.Tests
             Func<DalTransaction, IEnumerable<string>> bibs = transaction =>
             {
                 IList<PersonalResult> results;
-                dalObjects.GetItems(transaction, "dbo.omega_StoreEventResults", parameters(null), () => new PersonalResult(), out results);
+                Assert.Equal(0, dalObjects.GetItems(transaction, "dbo.omega_StoreEventResults", parameters(null), () => new PersonalResult(), out results));
                 return results.Select(r => r.BIB);
             };
 
