@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
@@ -38,7 +39,7 @@ namespace WelmeTia.Omega.Data
         private int _isListening;
 
         private bool _disposed;
-        private HashSet<TcpClient> _tcpClients;
+        private ConcurrentDictionary<TcpClient, bool> _tcpClients;
         private Timer _checkAliveTimer;
 
         public bool IsListening
@@ -87,7 +88,7 @@ namespace WelmeTia.Omega.Data
             // is false and it exits at once.
             Interlocked.Exchange(ref _isListening, IntTrue);
 
-            _tcpClients = new HashSet<TcpClient>();
+            _tcpClients = new ConcurrentDictionary<TcpClient, bool>();
             _tcpListener = new TcpListener(IPAddress.Any, _configuration.TcpListenPort);
             _tcpListenerThread = new Thread(ListenForTcpConnections) { IsBackground = true };
             // The first check-alive tick fires one CheckAlivePeriod after Start, then repeats at
@@ -141,13 +142,13 @@ namespace WelmeTia.Omega.Data
                 while (_isListening == IntTrue)
                 {
                     var tcpClient = _tcpListener.AcceptTcpClient();
-                    // The set is shared with reader threads and the timer without a lock.
-                    _tcpClients.Add(tcpClient);
+                    // The set is shared with reader threads and the timer, so it is a concurrent one.
+                    _tcpClients.TryAdd(tcpClient, true);
 
-                    Console.WriteLine("Got TCP connection from {0}. There is now {1} clients connected.", tcpClient.Client.RemoteEndPoint as IPEndPoint, _tcpClients.Count);
+                    Console.WriteLine("Got TCP connection from {0}. There is now {1} clients connected.", TcpCheckAliveUtil.GetRemoteEndPoint(tcpClient), _tcpClients.Count);
                     Log.InfoFormat("Got TCP connection from {0} There is now {1} clients connected.",
-                        tcpClient.Client.RemoteEndPoint as IPEndPoint, _tcpClients.Count);
-                    Console.WriteLine("Client list:\n {0}", string.Join("\n", _tcpClients.Select(c => string.Format("{0} - {1}", c.Client.RemoteEndPoint, c.Connected))));
+                        TcpCheckAliveUtil.GetRemoteEndPoint(tcpClient), _tcpClients.Count);
+                    Console.WriteLine("Client list:\n {0}", string.Join("\n", _tcpClients.Keys.Select(c => string.Format("{0} - {1}", TcpCheckAliveUtil.GetRemoteEndPoint(c), c.Connected))));
 
                     // Each client is read on its own thread-pool worker, so one slow client does
                     // not block accepting others.
@@ -174,10 +175,10 @@ namespace WelmeTia.Omega.Data
         private void StartReadingMessagesFromCLient(object state)
         {
             var tcpClient = (TcpClient) state;
-            var ipEndPoint = tcpClient.Client.RemoteEndPoint as IPEndPoint;
+            var ipEndPoint = TcpCheckAliveUtil.GetRemoteEndPoint(tcpClient);
 
             Log.InfoFormat("Starting reading messages from client {0}", ipEndPoint);
-            Console.WriteLine("Starting reading messages from client {0}", tcpClient.Client.RemoteEndPoint as IPEndPoint);
+            Console.WriteLine("Starting reading messages from client {0}", ipEndPoint);
             try
             {
                 // Disposing the stream when reading ends also closes the underlying connection.
@@ -192,7 +193,7 @@ namespace WelmeTia.Omega.Data
                     ipEndPoint), exception);
 
                 DisposeTcpClient(tcpClient);
-                _tcpClients.Remove(tcpClient);
+                _tcpClients.TryRemove(tcpClient, out _);
             }
         }
 
@@ -207,7 +208,7 @@ namespace WelmeTia.Omega.Data
 
             // Removal from the set by the check-alive timer or by Stop is what ends this loop, so
             // the set is checked on every pass.
-            while (_isListening == IntTrue && _tcpClients != null && _tcpClients.Contains(tcpClient))
+            while (_isListening == IntTrue && _tcpClients != null && _tcpClients.ContainsKey(tcpClient))
             {
                 // if there is no data available, let the thread sleep for a little while
                 if (!stream.DataAvailable)
@@ -306,9 +307,10 @@ namespace WelmeTia.Omega.Data
             // Nulling the set makes reader loops and timer ticks stop, since both check it for
             // null.
             _tcpClients = null;
-            _tcpListener.Stop();
+            // Both are null when the server was never started or is already stopped.
+            _tcpListener?.Stop();
             // Stopping the listener unblocks AcceptTcpClient, so Join can return.
-            _tcpListenerThread.Join();
+            _tcpListenerThread?.Join();
 
             _tcpListener = null;
             _tcpListenerThread = null;
@@ -322,7 +324,7 @@ namespace WelmeTia.Omega.Data
             }
 
             // Works on a copy because failing readers remove clients from the set while this runs.
-            var tcpClients = _tcpClients.ToArray();
+            var tcpClients = _tcpClients.Keys.ToArray();
 
             foreach (var client in tcpClients)
             {
@@ -337,7 +339,9 @@ namespace WelmeTia.Omega.Data
         {
             if (client != null)
             {
-                var ipEndPoint = (IPEndPoint) client.Client.RemoteEndPoint;
+                // A client whose stream is already disposed has a closed socket, whose remote end
+                // point is logged as null.
+                var ipEndPoint = TcpCheckAliveUtil.GetRemoteEndPoint(client);
                 try
                 {
                     Log.InfoFormat("Disposing TCP Client {0}", ipEndPoint);
@@ -371,18 +375,18 @@ namespace WelmeTia.Omega.Data
             try
             {
                 // this trick is used to get around the 'collection was modified while iterating' error
-                var tcpClients = _tcpClients.ToArray();
+                var tcpClients = _tcpClients.Keys.ToArray();
                 foreach (var tcpClient in tcpClients)
                 {
                     var tcpClientState = TcpCheckAliveUtil.GetTcpConnectionState(tcpClient);
                     if (!tcpClientState.HasValue)
                     {
-                        var unknownEndPoint = (IPEndPoint) tcpClient.Client.RemoteEndPoint;
+                        var unknownEndPoint = TcpCheckAliveUtil.GetRemoteEndPoint(tcpClient);
                         Log.WarnFormat("Unknown state for TCP Client {0}. Closing connection...",
                             unknownEndPoint);
 
-                        _tcpClients.Remove(tcpClient);
-                        _tcpClients.Remove(tcpClient);
+                        _tcpClients.TryRemove(tcpClient, out _);
+                        _tcpClients.TryRemove(tcpClient, out _);
 
                         continue;
                     }
@@ -394,8 +398,8 @@ namespace WelmeTia.Omega.Data
                             "TCP Client {0} has disconected. Connection state is '{1}'. Closing connection...",
                             disconnectedEndPoint, tcpClientState);
 
-                        _tcpClients.Remove(tcpClient);
-                        _tcpClients.Remove(tcpClient);
+                        _tcpClients.TryRemove(tcpClient, out _);
+                        _tcpClients.TryRemove(tcpClient, out _);
                     }
                 }
             }

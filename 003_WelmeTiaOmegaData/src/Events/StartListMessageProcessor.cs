@@ -51,9 +51,9 @@ namespace WelmeTia.Omega.Data.Events
             }
 
             CompetitionProgramItem programItem;
-            // startListItems can be null when the procedure returns no second result set, and
-            // Count() below would then throw.
-            var startListItems =_competitionRepository.GetSartList(eventIdentification.Value, out programItem);
+            // The repository gives null when the procedure returns no second result set; that race
+            // is answered as one with no competitors.
+            var startListItems =_competitionRepository.GetSartList(eventIdentification.Value, out programItem) ?? Enumerable.Empty<StartListItem>();
 
             // Sends the competitor count, then the race header and time, then the competitors,
             // then the end marker.

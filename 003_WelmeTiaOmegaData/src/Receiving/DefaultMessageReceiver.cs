@@ -62,12 +62,19 @@ namespace WelmeTia.Omega.Data.Receiving
                 throw new ArgumentNullException("messageBytes");
 
             // Observers see the raw bytes before parsing, so forwarding happens even for unknown
-            // or discarded requests.
+            // or discarded requests; an observer's failure is logged and the request still runs.
             if (_observers != null)
             {
                 for (var i = 0; i < _observers.Length; i++)
                 {
-                    _observers[i].Observe(messageBytes);
+                    try
+                    {
+                        _observers[i].Observe(messageBytes);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error("Message observer failed", ex);
+                    }
                 }
             }
 
@@ -122,18 +129,18 @@ namespace WelmeTia.Omega.Data.Receiving
         }
 
         /// <summary>
-        /// Counts matching messages, not distinct types, so for a two-type set two messages of the
-        /// same type also match.
+        /// Counts distinct matching types, so for a two-type set two messages of the same type do
+        /// not match.
         /// </summary>
         private static bool ContainsAllMessageTypes(ReceivedMessage[] receivedMessages, HashSet<string> containedTypes)
         {
-            var foundCount = 0;
+            var foundTypes = new HashSet<string>();
             for (var i = 0; i < receivedMessages.Length; i++)
             {
                 if (containedTypes.Contains(receivedMessages[i].Type))
-                    foundCount++;
+                    foundTypes.Add(receivedMessages[i].Type);
 
-                if (foundCount == containedTypes.Count)
+                if (foundTypes.Count == containedTypes.Count)
                     return true;
             }
 

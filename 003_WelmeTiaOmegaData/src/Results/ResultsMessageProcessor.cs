@@ -68,7 +68,8 @@ namespace WelmeTia.Omega.Data.Results
 
         /// <summary>
         /// This constructor leaves the OnlineAk repository null, so an "OnlineAk", "Automatic" or
-        /// unknown data source type would give a null repository.
+        /// unknown data source type gives a null repository, and such an event result is logged
+        /// and not stored.
         /// </summary>
         public ResultsMessageProcessor(IEventResultRepository ak2ResultRepository, IMessageFilter filter, IRemoteResultsSender remoteResultsSender, IConfiguration configuration, IRemoteBoardResultsSender remoteBoardResultsSender)
         {
@@ -127,7 +128,14 @@ namespace WelmeTia.Omega.Data.Results
 
                 // Processed rows are fetched back from the store only when remote sending is
                 // enabled.
-                var result = GetResultRepository(eventResult).Store(eventResult, _configuration.SendRemote.IsEnabled);
+                var repository = GetResultRepository(eventResult);
+                if (repository == null)
+                {
+                    Log.WarnFormat("No result repository for data source type '{0}'. Event result {1} was not stored.", _configuration.DataSourceType, eventResult.Identification);
+                    continue;
+                }
+
+                var result = repository.Store(eventResult, _configuration.SendRemote.IsEnabled);
 
                 if (result != null)
                 {
@@ -205,8 +213,8 @@ namespace WelmeTia.Omega.Data.Results
 
         /// <summary>
         /// Groups the message stream into events: a second DVSNR or a DVRFC closes the current
-        /// event. Wind and thousands are not cleared after an event, so they carry over to later
-        /// events unless new values arrive.
+        /// event. Wind and thousands are cleared with the event, so a later event keeps only its
+        /// own.
         /// </summary>
         private IEnumerable<EventResult> GetResultsFromReceivedMessages(IEnumerable<ReceivedMessage> receivedMessages)
         {
@@ -252,6 +260,8 @@ namespace WelmeTia.Omega.Data.Results
                     // result must not keep a lazy view of them.
                     yield return GetEventOneResultFromReceivedMessages(raceIdentificationMsg, windspeed, competitorResultMsgs, competitorResultThousandsMsgs);
                     competitorResultMsgs.Clear();
+                    competitorResultThousandsMsgs.Clear();
+                    windspeed = null;
                     raceIdentificationMsg = null;
                 }
 

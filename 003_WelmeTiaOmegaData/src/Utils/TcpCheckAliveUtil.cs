@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
@@ -18,11 +19,27 @@ namespace WelmeTia.Omega.Data.Utils
             var tcpConnections = ipGlobalProperties.GetActiveTcpConnections();
 
             var state = tcpConnections.Where(x => x.LocalEndPoint.Equals(client.Client.LocalEndPoint)
-                                                  && x.RemoteEndPoint.Equals(client.Client.RemoteEndPoint)).ToArray();
+                                                  && x.RemoteEndPoint.Equals(GetRemoteEndPoint(client))).ToArray();
 
             return state.Length == 0
                 ? null
                 : (TcpState?)state[0].State;
+        }
+
+        /// <summary>
+        /// Null when the remote end point cannot be read: the socket is closed, or its connection
+        /// was reset where the runtime asks the system for the address on every read (Mono).
+        /// </summary>
+        public static IPEndPoint GetRemoteEndPoint(TcpClient client)
+        {
+            try
+            {
+                return (IPEndPoint)client.Client.RemoteEndPoint;
+            }
+            catch (Exception exception) when (exception is SocketException || exception is ObjectDisposedException)
+            {
+                return null;
+            }
         }
     }
 }

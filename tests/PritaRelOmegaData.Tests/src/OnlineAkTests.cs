@@ -10,6 +10,7 @@ using PrireNix.Database;
 using WelmeTia.Omega.Data.Events;
 using WelmeTia.Omega.Data.Infrastructure.Configuration;
 using WelmeTia.Omega.Data.Infrastructure.Interfaces;
+using WelmeTia.Omega.Data.Infrastructure.Models;
 using WelmeTia.Omega.Data.Models.Events;
 using WelmeTia.Omega.Data.Models.Results;
 using WelmeTia.Omega.Data.Receiving;
@@ -59,6 +60,24 @@ namespace PritaRel.Omega.Data.Tests
                     Assert.Empty(Omega.Read(client, "HTSET", 700));
                     Assert.True(Log.Has("Will accept only integral event identification"));
                 }
+            }
+
+            var noCompetitors = new StartListMessageProcessor(DefaultConfiguration.Load(), new NoStartList()).ProcessMessages(new[] { new ReceivedMessage("DVHRS", "10001") });
+            Assert.Equal("HTSNC HTPIT HTPIE HTSET", string.Join(" ", noCompetitors.Select(m => m.Type)));
+        }
+
+        /// <summary>A race whose procedure returned no second result set.</summary>
+        private class NoStartList : ICompetitionRepository
+        {
+            public IEnumerable<CompetitionProgramItem> GetProgramOfCompetition()
+            {
+                return null;
+            }
+
+            public IEnumerable<StartListItem> GetSartList(int eventId, out CompetitionProgramItem programItem)
+            {
+                programItem = new CompetitionProgramItem { IDEvent = eventId, Title = "" };
+                return null;
             }
         }
 
@@ -117,6 +136,11 @@ namespace PritaRel.Omega.Data.Tests
                 Assert.Equal("7.85", Stands.Ak2.GetRanking("103").Rows.Single().Result);
                 Assert.NotSame(ak2Before, Stands.Ak2.GetRanking("103"));
                 Assert.StartsWith("701\t1\t301\tUSK Praha\tKarel\tCerny\t0\t\t7.91\t", ReceiveRows(remote, 10003).Single());
+
+                // Without an OnlineAk repository the longer identification is not stored, and the next event still is.
+                Process(new ResultsMessageProcessor(new Ak2EventResultRepository(configuration), new ResultsMessageFilter(), new RemoteResultsSender(configuration.SendRemote, new UdpClient()), configuration, null),
+                    Omega.Frame("DVSNR", "10003"), Omega.Frame("DVRCC", "  1  301 0        7.91"), Omega.Frame("DVSNR", "103"), Omega.Frame("DVRCC", "  1  301 0        7.80"), Omega.Frame("DVRFC"));
+                Assert.Equal("7.80", Stands.Ak2.GetRanking("103").Rows.Single().Result);
             }
         }
 

@@ -43,13 +43,22 @@ namespace PritaRel.Omega.Data.Tests
             }
         }
 
+        private class FailingObserver : IMessageObserver
+        {
+            public void Observe(byte[] messageBytes)
+            {
+                throw new System.Net.Sockets.SocketException();
+            }
+        }
+
         [Fact]
         public void ReceiverPicksTheProcessorByRequestAndFramesItsAnswer()
         {
             var results = new Processor(OsvRequestType.Results);
             var program = new Processor(OsvRequestType.ProgramOfCompetition, new ResponseMessage("HTPNR", "     2"), null, new ResponseMessage("HTPET", null));
             var startList = new Processor(OsvRequestType.StartList, new ResponseMessage("HTSET", null));
-            var receiver = new DefaultMessageReceiver(new DefaultMessageParser(), new IMessageProcessor[] { results, program, startList }, DefaultConfiguration.Load());
+            var receiver = new DefaultMessageReceiver(new DefaultMessageParser(), new IMessageProcessor[] { results, program, startList }, DefaultConfiguration.Load(),
+                new IMessageObserver[] { new FailingObserver() });
 
             Assert.Null(receiver.ReceiveAndRespond(Omega.Frames(Omega.Frame("DVRDC"), Omega.Frame("DVSNR", "1"), Omega.Frame("DVHRP"))));
             Assert.Equal(3, results.Received.Count);

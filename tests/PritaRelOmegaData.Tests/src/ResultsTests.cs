@@ -44,14 +44,15 @@ namespace PritaRel.Omega.Data.Tests
                 var frames = Omega.Frames(Omega.Frame("DVRDC"), Omega.Frame("DVSNR", "  101"),
                     Row("1", "101", "1", "10.21"), Row("2", "103", "3", "10.35"), Row("3", "104", "4", "10.50"),
                     Thousands("2", ".352"), Omega.Frame("DVRCS", "  102 2"), Omega.Frame("DVRWM", "+1,2 m/s"),
-                    Omega.Frame("DVSNR", "  102"), Row("1", "201", "5", "52.10"), Row("2", "202", "6", "53.123"), Omega.Frame("DVRFC"));
+                    Omega.Frame("DVSNR", "  102"), Row("1", "201", "5", "52.10"), Row("2", "202", "6", "53.12"), Omega.Frame("DVRFC"));
 
                 var first = SendAndWaitForRanking(frames, "101");
                 Assert.True(Omega.WaitFor(() => Stands.Ak2.GetRanking("102") != null));
 
                 Assert.Equal("1/101/1/10.21 2/103/3/10.352 3/104/4/10.50", Rows(first));
                 Assert.Equal("1.2", first.Wind);
-                Assert.Equal("1/201/5/52.10 2/202/6/53.123", Rows(Stands.Ak2.GetRanking("102")));
+                Assert.Equal("1/201/5/52.10 2/202/6/53.12", Rows(Stands.Ak2.GetRanking("102")));
+                Assert.Null(Stands.Ak2.GetRanking("102").Wind);
             }
         }
 

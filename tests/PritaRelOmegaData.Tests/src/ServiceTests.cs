@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using WelmeTia.Omega.Data;
+using WelmeTia.Omega.Data.Infrastructure.Configuration;
+using WelmeTia.Omega.Data.Infrastructure.Interfaces;
+using WelmeTia.Omega.Data.Receiving;
 using Xunit;
 
 namespace PritaRel.Omega.Data.Tests
@@ -41,6 +45,20 @@ namespace PritaRel.Omega.Data.Tests
         }
 
         [Fact]
+        public void TcpServerIsDisposedWhenNeverStartedOrAlreadyStopped()
+        {
+            var configuration = DefaultConfiguration.Load();
+            var receiver = new DefaultMessageReceiver(new DefaultMessageParser(), new IMessageProcessor[0], configuration);
+            new TcpServer(configuration, receiver).Dispose();
+
+            var server = new TcpServer(configuration, receiver);
+            server.Start();
+            server.Stop();
+            server.Dispose();
+            Assert.Throws<ObjectDisposedException>(() => server.IsListening);
+        }
+
+        [Fact]
         public void CheckAliveDropsADisconnectedClientAndKeepsReadingALiveOne()
         {
             using (TestService.Start(xml => { }))
@@ -53,6 +71,16 @@ namespace PritaRel.Omega.Data.Tests
                 gone.Close();
 
                 Assert.True(Omega.WaitFor(() => Log.Has("Stopped receiving messages from " + goneEndPoint)));
+
+                // A client that resets its connection is dropped too, whether its reading fails or
+                // the check-alive tick finds it gone.
+                var reset = Omega.Connect();
+                var resetEndPoint = reset.Client.LocalEndPoint.ToString();
+                Assert.True(Omega.WaitFor(() => Log.Has("Starting reading messages from client " + resetEndPoint)));
+                reset.LingerState = new LingerOption(true, 0);
+                Omega.Send(reset, Omega.Frame("DVXXX", "reset"));
+                reset.Close();
+                Assert.True(Omega.WaitFor(() => Log.Has("TCP client " + resetEndPoint + " has failed") || Log.Has("Stopped receiving messages from " + resetEndPoint)));
                 Omega.Send(live, Omega.Frame("DVXXX", "still here"));
                 Assert.True(Omega.WaitFor(() => Log.Has("still here")));
                 Assert.False(Log.Has("Stopped receiving messages from " + live.Client.LocalEndPoint));
