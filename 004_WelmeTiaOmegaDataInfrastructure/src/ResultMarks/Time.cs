@@ -219,13 +219,13 @@ namespace WelmeTia.Omega.Data.Infrastructure.ResultMarks
         public const int HoundreadsInSecond = 1000 / 10;
 
         /// <summary>
-        /// The separator before the fraction is an unescaped ".", so any character is accepted
-        /// there. Empty digit groups are allowed, for example ":5.12".
+        /// The separator before the fraction is a literal ".", so a time without a fraction does
+        /// not match. Empty digit groups are allowed, for example ":5.12".
         /// </summary>
         public static readonly Regex TimeRegex =
-            new Regex("^(M ?)?(C ?)?(" + "(?<hour>\\d{0,2}):(?<minute>\\d{0,2}):(?<sec>\\d{0,2}).((?<thous>\\d{3})|(?<hound>\\d{2})|(?<tenths>\\d))" +
-                "|" + "(?<minute>\\d{0,2}):(?<sec>\\d{0,2}).((?<thous>\\d{3})|(?<hound>\\d{2})|(?<tenths>\\d))" +
-                "|" + @"(?<sec>\d{0,2}).((?<thous>\d{3})|(?<hound>\d{2})|(?<tenths>\d))" +
+            new Regex("^(M ?)?(C ?)?(" + "(?<hour>\\d{0,2}):(?<minute>\\d{0,2}):(?<sec>\\d{0,2})\\.((?<thous>\\d{3})|(?<hound>\\d{2})|(?<tenths>\\d))" +
+                "|" + "(?<minute>\\d{0,2}):(?<sec>\\d{0,2})\\.((?<thous>\\d{3})|(?<hound>\\d{2})|(?<tenths>\\d))" +
+                "|" + @"(?<sec>\d{0,2})\.((?<thous>\d{3})|(?<hound>\d{2})|(?<tenths>\d))" +
                 ")", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using WelmeTia.Omega.Data.Infrastructure.ResultMarks;
 using Xunit;
 
 namespace PritaRel.Omega.Data.Tests
@@ -69,6 +70,12 @@ namespace PritaRel.Omega.Data.Tests
                 Assert.Equal("1/101/1/9.995 2/103/3/10.123", Rows(ranking));
                 Assert.Null(ranking.Wind);
             }
+        }
+
+        [Fact]
+        public void AMarkWithoutItsFractionIsNoTime()
+        {
+            Assert.Throws<ArgumentException>(() => OnlineTime.Parse("1:05"));
         }
 
         [Fact]
