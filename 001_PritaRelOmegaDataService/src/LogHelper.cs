@@ -18,15 +18,15 @@ namespace PritaRel.Omega.Data.Service
 
             try
             {
-                // With daysOld = 30 at noon on day 31, files created before noon on day 1 are
-                // removed.
+                // With daysOld = 30 at noon on day 31, files last written before noon on day 1 are
+                // removed; a log still being written is kept.
                 var lastWriteTimeLimit = DateTime.Now.AddDays(-daysOld);
 
                 foreach (var file in Directory.GetFiles(GetLogFilesLocation()))
                 {
                     var fileInfo = new FileInfo(file);
 
-                    if (fileInfo.CreationTime < lastWriteTimeLimit)
+                    if (fileInfo.LastWriteTime < lastWriteTimeLimit)
                     {
                         fileInfo.Delete();
                     }

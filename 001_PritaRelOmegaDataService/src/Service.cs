@@ -148,6 +148,8 @@ namespace PritaRel.Omega.Data.Service
         private void InitializeComponent()
         {
             this.ServiceName = "PritaRelOmegaData";
+            // Without it the service manager sends no power events, so OnPowerEvent never runs.
+            this.CanHandlePowerEvent = true;
         }
 
         #endregion

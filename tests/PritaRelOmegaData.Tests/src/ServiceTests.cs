@@ -32,6 +32,7 @@ namespace PritaRel.Omega.Data.Tests
                 Assert.False(File.Exists(oldLog));
                 Assert.True(File.Exists(newLog));
 
+                Assert.True(service.CanHandlePowerEvent);
                 Assert.True(service.Resume());
                 using (Omega.Connect(7010)) { }
             }
