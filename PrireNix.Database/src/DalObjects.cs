@@ -94,7 +94,7 @@ namespace PrireNix.Database
 
 			if (!reader.IsDBNull(ordinal))
 			{
-				var tmp = reader.GetValue(ordinal);
+				var value = reader.GetValue(ordinal);
 
 				// A Nullable enum needs the raw number converted with Enum.ToObject, because
 				// unboxing an int to a Nullable enum would fail. A plain enum is not converted
@@ -105,11 +105,11 @@ namespace PrireNix.Database
 					if (gta == typeof(Nullable<>))
 					{
 						var ga = column.PropertyInfo.PropertyType.GetGenericArguments();
-						if (ga.Length > 0 && ga[0].IsEnum) tmp = Enum.ToObject(ga[0], tmp);
+						if (ga.Length > 0 && ga[0].IsEnum) value = Enum.ToObject(ga[0], value);
 					}
 				}
 
-				column.Setter(entity, tmp);
+				column.Setter(entity, value);
 			}
 		}
 

@@ -152,7 +152,7 @@ namespace WelmeTia.Omega.Data
 
                     // Each client is read on its own thread-pool worker, so one slow client does
                     // not block accepting others.
-                    ThreadPool.QueueUserWorkItem(StartReadingMessagesFromCLient, tcpClient);
+                    ThreadPool.QueueUserWorkItem(StartReadingMessagesFromClient, tcpClient);
                 }
             }
             catch (SocketException exception)
@@ -172,7 +172,7 @@ namespace WelmeTia.Omega.Data
         /// On any failure the client is closed and removed from the set, which also ends its
         /// reading loop.
         /// </summary>
-        private void StartReadingMessagesFromCLient(object state)
+        private void StartReadingMessagesFromClient(object state)
         {
             var tcpClient = (TcpClient) state;
             var ipEndPoint = TcpCheckAliveUtil.GetRemoteEndPoint(tcpClient);

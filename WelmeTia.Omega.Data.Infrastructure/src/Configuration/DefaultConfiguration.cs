@@ -66,8 +66,8 @@ namespace WelmeTia.Omega.Data.Infrastructure.Configuration
             config.Ak2ServerIp = settings["ak2ServerIp"];
             config.Ak2Debug = Convert.ToBoolean(settings["ak2Debug"]);
             config.SendRemote = DefaultSendRemoteConfiguration.Load();
-            config.UdpForwarder = DefaultUDPForwarederConfiguration.Load();
-            config.RemoteBoard = DefaulRemoteBoardConfiguration.Load();
+            config.UdpForwarder = DefaultUDPForwarderConfiguration.Load();
+            config.RemoteBoard = DefaultRemoteBoardConfiguration.Load();
             // An empty value is stored as null, so callers only need to check for null.
             config.TestEventIdentification = !string.IsNullOrEmpty(settings["testEventIdentification"]) ? settings["testEventIdentification"] : null;
             return config;
@@ -99,8 +99,8 @@ namespace WelmeTia.Omega.Data.Infrastructure.Configuration
                 Ak2ServerIp = settings["ak2ServerIp"],
                 Ak2Debug = Convert.ToBoolean(settings["ak2Debug"]),
                 SendRemote = DefaultSendRemoteConfiguration.LoadFromXDocument(xmlConfig),
-                UdpForwarder = DefaultUDPForwarederConfiguration.LoadFromXDocument(xmlConfig),
-                RemoteBoard = DefaulRemoteBoardConfiguration.LoadFromXDocument(xmlConfig),
+                UdpForwarder = DefaultUDPForwarderConfiguration.LoadFromXDocument(xmlConfig),
+                RemoteBoard = DefaultRemoteBoardConfiguration.LoadFromXDocument(xmlConfig),
                 TestEventIdentification = settings.ContainsKey("testEventIdentification") && !string.IsNullOrEmpty(settings["testEventIdentification"]) ? settings["testEventIdentification"] : null
             };
         }
@@ -201,7 +201,7 @@ namespace WelmeTia.Omega.Data.Infrastructure.Configuration
         }
     }
 
-    public class DefaultUDPForwarederConfiguration : IUDPForwarderConfiguration
+    public class DefaultUDPForwarderConfiguration : IUDPForwarderConfiguration
     {
         public bool IsEnabled { get; private set; }
 
@@ -212,7 +212,7 @@ namespace WelmeTia.Omega.Data.Infrastructure.Configuration
         /// </summary>
         public static IUDPForwarderConfiguration Load()
         {
-            return new DefaultUDPForwarederConfiguration();
+            return new DefaultUDPForwarderConfiguration();
         }
 
         /// <summary>
@@ -221,7 +221,7 @@ namespace WelmeTia.Omega.Data.Infrastructure.Configuration
         /// </summary>
         public static IUDPForwarderConfiguration LoadFromXDocument(XDocument xmlConfig)
         {
-            var config = new DefaultUDPForwarederConfiguration();
+            var config = new DefaultUDPForwarderConfiguration();
             var section = xmlConfig.Root.Element("udpForwarder");
             if (section != null)
             {
@@ -241,7 +241,7 @@ namespace WelmeTia.Omega.Data.Infrastructure.Configuration
         }
     }
 
-    public class DefaulRemoteBoardConfiguration : IRemoteBoardConfiguration
+    public class DefaultRemoteBoardConfiguration : IRemoteBoardConfiguration
     {
         public bool IsEnabled { get; set; }
 
@@ -251,7 +251,7 @@ namespace WelmeTia.Omega.Data.Infrastructure.Configuration
 
         public static IRemoteBoardConfiguration Load()
         {
-            var config = new DefaulRemoteBoardConfiguration();
+            var config = new DefaultRemoteBoardConfiguration();
             var section = (System.Collections.Hashtable)System.Configuration.ConfigurationManager.GetSection("remoteBoard");
             if (section != null)
             {
@@ -270,7 +270,7 @@ namespace WelmeTia.Omega.Data.Infrastructure.Configuration
 
         public static IRemoteBoardConfiguration LoadFromXDocument(XDocument xmlConfig)
         {
-            var config = new DefaulRemoteBoardConfiguration();
+            var config = new DefaultRemoteBoardConfiguration();
             var section = DefaultConfiguration.LoadXmlSectionIntoDictionary(xmlConfig.Root.Element("remoteBoard"));
             if (section != null)
             {

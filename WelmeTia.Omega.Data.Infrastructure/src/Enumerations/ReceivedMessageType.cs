@@ -15,7 +15,7 @@ namespace WelmeTia.Omega.Data.Infrastructure.Enumerations
 
         public const string StartTransferOfRanking = "DVRDC";
 
-        public const string EndOfRakingTransfer = "DVRFC";
+        public const string EndOfRankingTransfer = "DVRFC";
 
         public const string RequestProgramOfCompetition = "DVHRP";
 

@@ -9,6 +9,6 @@ namespace WelmeTia.Omega.Data.Events
         /// <summary>
         /// Returns the competitors and, through programItem, the header of the requested race.
         /// </summary>
-        IEnumerable<StartListItem> GetSartList(int eventId, out CompetitionProgramItem programItem);
+        IEnumerable<StartListItem> GetStartList(int eventId, out CompetitionProgramItem programItem);
     }
 }

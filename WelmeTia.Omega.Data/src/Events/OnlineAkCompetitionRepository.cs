@@ -27,7 +27,7 @@ namespace WelmeTia.Omega.Data.Events
         }
 
 
-        public IEnumerable<StartListItem> GetSartList(int eventId, out CompetitionProgramItem programItem)
+        public IEnumerable<StartListItem> GetStartList(int eventId, out CompetitionProgramItem programItem)
         {
             var parameters = new[]
             {

@@ -53,7 +53,7 @@ namespace WelmeTia.Omega.Data.Events
             CompetitionProgramItem programItem;
             // The repository gives null when the procedure returns no second result set; that race
             // is answered as one with no competitors.
-            var startListItems =_competitionRepository.GetSartList(eventIdentification.Value, out programItem) ?? Enumerable.Empty<StartListItem>();
+            var startListItems =_competitionRepository.GetStartList(eventIdentification.Value, out programItem) ?? Enumerable.Empty<StartListItem>();
 
             // Sends the competitor count, then the race header and time, then the competitors,
             // then the end marker.
@@ -149,12 +149,12 @@ namespace WelmeTia.Omega.Data.Events
                 return null;
             }
 
-            int bufInt;
+            int eventId;
             // Surrounding whitespace is trimmed, so a space-padded payload such as "  42" parses
             // to 42.
-            if (int.TryParse(eventIdentificationMsg.Payload.Trim(), out bufInt))
+            if (int.TryParse(eventIdentificationMsg.Payload.Trim(), out eventId))
             {
-                return bufInt;
+                return eventId;
             }
 
             return null;

@@ -199,11 +199,11 @@ namespace WelmeTia.Omega.Data.Results
 
                 // Country comes from the first registration member, falling back to the club
                 // abbreviation when there are no members.
-                var jtoken = ((JArray)eachRecord["registrationMembers"]).First;
-                var country = jtoken == null ? clubAbbreviation : jtoken["country"].Value<string>();
+                var firstMember = ((JArray)eachRecord["registrationMembers"]).First;
+                var country = firstMember == null ? clubAbbreviation : firstMember["country"].Value<string>();
 
                 var lane = RemoveZeroString(eachRecord["track"].Value<string>());
-                var result2 = RemoveZeroString(eachRecord["score"].Value<string>());
+                var points = RemoveZeroString(eachRecord["score"].Value<string>());
                 var reaction = RemoveZeroString(eachRecord["reactionTime"].Value<string>());
                 var record = eachRecord["record"].Value<string>();
                 var qualify = (eachRecord["qualify"].Value<string>());
@@ -220,7 +220,7 @@ namespace WelmeTia.Omega.Data.Results
                     RelayMembers = relayMemberNames,
                     Lane = lane,
                     Result = realResults,
-                    Points = result2,
+                    Points = points,
                     Reaction = reaction,
                     Record = record,
                     Country = country,

@@ -337,9 +337,9 @@ namespace WelmeTia.Omega.Data.Results
                                 // Only hours, minutes and seconds are kept; the mark's fraction is
                                 // replaced by the thousands value.
                                 var timeSpan = new TimeSpan(resultTime.Value.Hours, resultTime.Value.Minutes, resultTime.Value.Seconds);
-                                var oneSecMinusTimeSpan = timeSpan.Subtract(TimeSpan.FromSeconds(1));
+                                var timeSpanMinusOneSecond = timeSpan.Subtract(TimeSpan.FromSeconds(1));
                                 var thousandFraction = Convert.ToInt32(thousandsForResult.Replace(".", string.Empty));
-                                var correctedOnlineTime = new OnlineTime(oneSecMinusTimeSpan.Hours, oneSecMinusTimeSpan.Minutes, oneSecMinusTimeSpan.Seconds, thousandFraction);
+                                var correctedOnlineTime = new OnlineTime(timeSpanMinusOneSecond.Hours, timeSpanMinusOneSecond.Minutes, timeSpanMinusOneSecond.Seconds, thousandFraction);
                                 mark = correctedOnlineTime.ToString();
                             }
                         }

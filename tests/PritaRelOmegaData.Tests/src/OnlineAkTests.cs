@@ -74,7 +74,7 @@ namespace PritaRel.Omega.Data.Tests
                 return null;
             }
 
-            public IEnumerable<StartListItem> GetSartList(int eventId, out CompetitionProgramItem programItem)
+            public IEnumerable<StartListItem> GetStartList(int eventId, out CompetitionProgramItem programItem)
             {
                 programItem = new CompetitionProgramItem { IDEvent = eventId, Title = "" };
                 return null;
@@ -167,7 +167,7 @@ namespace PritaRel.Omega.Data.Tests
             Assert.Throws<PropertyResultNotFoundException>(() => dalObjects.GetItems("dbo.omega_GetTimeTable", () => new StartListItem(), out wrongItems));
 
             CompetitionProgramItem programItem;
-            var error = Assert.Throws<DatabaseException>(() => new OnlineAkCompetitionRepository(dalObjects).GetSartList(99999, out programItem));
+            var error = Assert.Throws<DatabaseException>(() => new OnlineAkCompetitionRepository(dalObjects).GetStartList(99999, out programItem));
             Assert.IsType<SqlException>(error.InnerException);
 
             // A call that fails after opening its own connection gives it back, so a pool of one
