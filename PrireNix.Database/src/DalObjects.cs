@@ -160,8 +160,7 @@ namespace PrireNix.Database
 
 			var props = type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly) 
 				.Where(prop => Attribute.IsDefined(prop, typeof(ColumnAttribute)) && prop.CanWrite)
-				.Select(prop => new { prop, setter = CreateSetMethod(prop) })
-				.Select(l => new ColumnSetterPair(l.prop, l.setter));
+				.Select(prop => new ColumnSetterPair(prop, CreateSetMethod(prop)));
 
 			columns.AddRange(props);
 
@@ -361,9 +360,8 @@ namespace PrireNix.Database
 				return true;
 			}
 
-			var tmp = typeFactory();
-			FillEntity(myReader, tmp);
-			item = tmp;
+			item = typeFactory();
+			FillEntity(myReader, item);
 			return true;
 		}
 
@@ -484,7 +482,7 @@ namespace PrireNix.Database
 		/// <exception cref="DatabaseException">Occured exception during database operation.</exception>
 		public object CRUD(string commandText, SqlParameter[] procedureParameters)
 		{
-			return CRUD((DalTransaction)null, commandText, procedureParameters);
+			return CRUD(null, commandText, procedureParameters);
 		}
 
 		/// <summary>

@@ -217,7 +217,7 @@ namespace WelmeTia.Omega.Data
                     continue;
                 }
 
-                using (log4net.NDC.Push(((IPEndPoint) tcpClient.Client.RemoteEndPoint).ToString()))
+                using (log4net.NDC.Push(tcpClient.Client.RemoteEndPoint.ToString()))
                 {
                     try
                     {
@@ -386,7 +386,6 @@ namespace WelmeTia.Omega.Data
                             unknownEndPoint);
 
                         _tcpClients.TryRemove(tcpClient, out _);
-                        _tcpClients.TryRemove(tcpClient, out _);
 
                         continue;
                     }
@@ -398,7 +397,6 @@ namespace WelmeTia.Omega.Data
                             "TCP Client {0} has disconected. Connection state is '{1}'. Closing connection...",
                             disconnectedEndPoint, tcpClientState);
 
-                        _tcpClients.TryRemove(tcpClient, out _);
                         _tcpClients.TryRemove(tcpClient, out _);
                     }
                 }

@@ -142,10 +142,7 @@ namespace WelmeTia.Omega.Data.Infrastructure.Configuration
             }
 
             return sectionElement.Elements()
-                                 .Select(se => new { se, key = se.Attribute("key").Value })
-                                 .Select(_ => new { _, value = _.se.Attribute("value").Value })
-                                 .Select(_ => new { _._.key, _.value })
-                                 .ToDictionary(k => k.key, v => v.value);
+                                 .ToDictionary(se => se.Attribute("key").Value, se => se.Attribute("value").Value);
         }
     }
 
@@ -228,9 +225,8 @@ namespace WelmeTia.Omega.Data.Infrastructure.Configuration
                 config.IsEnabled = Convert.ToBoolean(section.Attribute("isEnabled").Value);
                 if (config.IsEnabled)
                 {
-                    var endpoints = section.Elements("endpoint").Select(el => new { el, ip = System.Net.IPAddress.Parse(el.Attribute("ip").Value) })
-                                     .Select(_ => new { _, port = Convert.ToInt32(_.el.Attribute("port").Value) })
-                                     .Select(_ => new System.Net.IPEndPoint(_._.ip, _.port));
+                    var endpoints = section.Elements("endpoint")
+                                     .Select(el => new System.Net.IPEndPoint(System.Net.IPAddress.Parse(el.Attribute("ip").Value), Convert.ToInt32(el.Attribute("port").Value)));
                     // Materialized so that parsing errors show up during loading, not on first
                     // enumeration.
                     config.Endpoints = endpoints.ToArray();

@@ -4,6 +4,7 @@ using System.Linq;
 using WelmeTia.Omega.Data.Infrastructure.Enumerations;
 using WelmeTia.Omega.Data.Infrastructure.Interfaces;
 using WelmeTia.Omega.Data.Infrastructure.Models;
+using WelmeTia.Omega.Data.Models.Events;
 using Configuration = WelmeTia.Omega.Data.Infrastructure.Interfaces.IConfiguration;
 
 namespace WelmeTia.Omega.Data.Events
@@ -60,7 +61,7 @@ namespace WelmeTia.Omega.Data.Events
         }
 
 
-        public static  ResponseMessage GetCompetitionProgramItemMessage(Data.Models.Events.CompetitionProgramItem eachItem)
+        public static ResponseMessage GetCompetitionProgramItemMessage(CompetitionProgramItem eachItem)
         {
             // Padding only widens fields, so a longer event id, distance or title shifts every
             // later field in the fixed-width record.
@@ -76,7 +77,7 @@ namespace WelmeTia.Omega.Data.Events
             return new ResponseMessage("HTPIT", idEvent + distance + "M" + title + sponsor);
         }
 
-        public static ResponseMessage GetCompetitionProgramItemAdditionalMessage(Models.Events.CompetitionProgramItem eachItem)
+        public static ResponseMessage GetCompetitionProgramItemAdditionalMessage(CompetitionProgramItem eachItem)
         {
             var idEvent = eachItem.IDEvent.ToString().PadRight(8);
             // Hours come from the item's DateTime in 24-hour form, e.g. 14:05.

@@ -39,8 +39,7 @@ namespace WelmeTia.Omega.Data.Rest
                     // Indented output makes bodies larger but easier to read in logs.
                     _serializer.Serialize(jsonTextWriter, obj);
 
-                    var result = stringWriter.ToString();
-                    return result;
+                    return stringWriter.ToString();
                 }
             }
         }

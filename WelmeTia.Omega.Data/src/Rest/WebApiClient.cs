@@ -75,7 +75,7 @@ namespace WelmeTia.Omega.Data.Rest
 
             // Built by hand rather than through RestSharp so the raw HttpWebResponse and its
             // stream can be handed back.
-            var request = (HttpWebRequest)WebRequest.CreateHttp(GetRawRequestUrl(resource, queryParams));
+            var request = WebRequest.CreateHttp(GetRawRequestUrl(resource, queryParams));
             // The same timeouts as the RestSharp client's.
             request.Timeout = request.ReadWriteTimeout = (int)ReadWriteTimeout.TotalMilliseconds;
 

@@ -113,8 +113,7 @@ namespace WelmeTia.Omega.Data.Results
 			).ToList();
 
 
-            var jsonResult = JArray.FromObject(transformedResults);
-            return jsonResult;
+            return JArray.FromObject(transformedResults);
         }
 
         private IList<PersonalResult> GetProcessedResults(string cameraId)
@@ -206,7 +205,7 @@ namespace WelmeTia.Omega.Data.Results
                 var points = RemoveZeroString(eachRecord["score"].Value<string>());
                 var reaction = RemoveZeroString(eachRecord["reactionTime"].Value<string>());
                 var record = eachRecord["record"].Value<string>();
-                var qualify = (eachRecord["qualify"].Value<string>());
+                var qualify = eachRecord["qualify"].Value<string>();
                 var born = String.Empty;
                 processedResults.Add(new PersonalResult
                 {

@@ -148,9 +148,7 @@ namespace WelmeTia.Omega.Data.Results
                 sb.Append(RESULT_COL_SEPARATOR);
                 sb.Append(result.Status);
                 sb.Append(RESULT_COL_SEPARATOR);
-                // The cast to object makes StartCardType go through ToString, so an enum is
-                // written as its name, not its number.
-                sb.Append((object)result.StartCardType);
+                sb.Append(result.StartCardType);
                 sb.Append(RESULT_COL_SEPARATOR);
                 sb.Append(result.Result2);
                 sb.Append(RESULT_COL_SEPARATOR);
