@@ -214,9 +214,9 @@ namespace WelmeTia.Omega.Data.Infrastructure.ResultMarks
         public const int ThousandsInHour = 3600 * 1000;
         public const int ThousandsInMinute = 60 * 1000;
         public const int ThousandsInSecond = 1000;
-        public const int HoundreadsInHour = 3600000 / 10;
-        public const int HoundreadsInMinute = 60000 / 10;
-        public const int HoundreadsInSecond = 1000 / 10;
+        public const int HoundreadsInHour = ThousandsInHour / 10;
+        public const int HoundreadsInMinute = ThousandsInMinute / 10;
+        public const int HoundreadsInSecond = ThousandsInSecond / 10;
 
         /// <summary>
         /// The separator before the fraction is a literal ".", so a time without a fraction does

@@ -52,12 +52,12 @@ namespace WelmeTia.Omega.Data.Events
 
         private ResponseMessage GetNumberOfRacesMessage(int numerOfRaces)
         {
-            return new ResponseMessage("HTPNR", numerOfRaces.ToString().PadLeft(6));
+            return new ResponseMessage(ResponseMessageType.NumberOfRaces, numerOfRaces.ToString().PadLeft(6));
         }
 
         private ResponseMessage GetProgramOfCompetitionEnd()
         {
-            return new ResponseMessage("HTPET", null);
+            return new ResponseMessage(ResponseMessageType.ProgramOfCompetitionEndOfText, null);
         }
 
 
@@ -74,7 +74,7 @@ namespace WelmeTia.Omega.Data.Events
 
             // The literal "M" sits between the 7-character distance and the 50-character title,
             // e.g. distance 400 gives "    400M".
-            return new ResponseMessage("HTPIT", idEvent + distance + "M" + title + sponsor);
+            return new ResponseMessage(ResponseMessageType.IdentificationCompleteOfACourse, idEvent + distance + "M" + title + sponsor);
         }
 
         public static ResponseMessage GetCompetitionProgramItemAdditionalMessage(CompetitionProgramItem eachItem)
@@ -84,7 +84,7 @@ namespace WelmeTia.Omega.Data.Events
             var eventTime = eachItem.DateTime.ToString("HH:mm");
 
             // Nine spaces separate the 8-character event id from the time.
-            return new ResponseMessage("HTPIE", $"{idEvent}         {eventTime}");
+            return new ResponseMessage(ResponseMessageType.IdentificationCompleteOfACourseAdditional, $"{idEvent}         {eventTime}");
         }
     }
 }

@@ -103,7 +103,7 @@ namespace WelmeTia.Omega.Data.Events
             }
 
             // Last name comes before first name in the record.
-            return new ResponseMessage("HTSIC", lane + bib + lastName + firstName + nation);
+            return new ResponseMessage(ResponseMessageType.IdentificationOfACompetitor, lane + bib + lastName + firstName + nation);
         }
 
 
@@ -120,12 +120,12 @@ namespace WelmeTia.Omega.Data.Events
         private ResponseMessage GetNumberOfCompetitorsMessage(int count)
         {
             // Counts above 999 exceed the 3-character width.
-            return new ResponseMessage("HTSNC", count.ToString().PadLeft(3));
+            return new ResponseMessage(ResponseMessageType.NumberOfCompetitors, count.ToString().PadLeft(3));
         }
 
         private ResponseMessage GetStartListEndMessage()
         {
-            return new ResponseMessage("HTSET", null);
+            return new ResponseMessage(ResponseMessageType.StartListEnd, null);
         }
 
         private ResponseMessage GetStartListAdditionalItemMessage(StartListItem eachItem)
@@ -138,7 +138,7 @@ namespace WelmeTia.Omega.Data.Events
             {
                 tVName = tVName.Substring(0,50);
             }
-            return new ResponseMessage("HTSIE", lane + bib + tVName);
+            return new ResponseMessage(ResponseMessageType.AdditionalInformationOfACompetitor, lane + bib + tVName);
         }
 
         private int? ParseEventIdentification(ReceivedMessage eventIdentificationMsg)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using WelmeTia.Omega.Data.Infrastructure.Models;
+using WelmeTia.Omega.Data.Protocol;
 
 namespace WelmeTia.Omega.Data.Receiving
 {
@@ -57,7 +58,7 @@ namespace WelmeTia.Omega.Data.Receiving
 
             for (var i = lastStopIndex; i < allMessagesBytes.Length; i++)
             {
-                if (allMessagesBytes[i] == 1)
+                if (allMessagesBytes[i] == MessageEncoding.SoH)
                     return i;    
             }
 
@@ -77,7 +78,7 @@ namespace WelmeTia.Omega.Data.Receiving
 
             for (var i = startIndex; i < allMessagesBytes.Length; i++)
             {
-                if (allMessagesBytes[i] == 4)
+                if (allMessagesBytes[i] == MessageEncoding.EoT)
                     return i;
             }
 
@@ -90,7 +91,6 @@ namespace WelmeTia.Omega.Data.Receiving
         /// </summary>
         private ReceivedMessage GetReceivedMessage(byte[] allMessagesBytes, int startIndex, int endIndex)
         {
-            const int offsetToEndOfType = 8;
             const int offsetToStartOfPayload = 8;
             const int messageTypeLength = 5;
 
@@ -98,7 +98,7 @@ namespace WelmeTia.Omega.Data.Receiving
             // throws if the frame runs past the buffer end.
             var payloadLength = (endIndex - (startIndex + offsetToStartOfPayload));
             var messageType = Encoding.ASCII.GetString(allMessagesBytes, startIndex + 2, messageTypeLength);
-            var payloadString = payloadLength <= 0 ? null : Encoding.ASCII.GetString(allMessagesBytes, startIndex + offsetToEndOfType, payloadLength);
+            var payloadString = payloadLength <= 0 ? null : Encoding.ASCII.GetString(allMessagesBytes, startIndex + offsetToStartOfPayload, payloadLength);
 
             return new ReceivedMessage(messageType, payloadString);
         }

@@ -24,9 +24,9 @@ namespace WelmeTia.Omega.Data.Receiving
         /// A message set counts as a given request type only when it contains every type in that
         /// set.
         /// </summary>
-        private static readonly HashSet<string> ResultsMessageTypes = new HashSet<string>(new [] { "DVRDC", "DVSNR" }); // ATTENTION: Keep in same order as categories where the type is included
-        private static readonly HashSet<string> ProgramOfCompetitionMessageTypes = new HashSet<string>(new [] { "DVHRP" });
-        private static readonly HashSet<string> StartlistMessageTypes = new HashSet<string>(new [] { "DVHRS" });
+        private static readonly HashSet<string> ResultsMessageTypes = new HashSet<string>(new [] { ReceivedMessageType.StartTransferOfRanking, ReceivedMessageType.RaceIdentification }); // ATTENTION: Keep in same order as categories where the type is included
+        private static readonly HashSet<string> ProgramOfCompetitionMessageTypes = new HashSet<string>(new [] { ReceivedMessageType.RequestProgramOfCompetition });
+        private static readonly HashSet<string> StartlistMessageTypes = new HashSet<string>(new [] { ReceivedMessageType.RequestStartlist });
 
         private readonly IMessageParser _parser;
         private readonly Dictionary<OsvRequestType, IMessageProcessor> _processors;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using WelmeTia.Omega.Data.Infrastructure.Enumerations;
 using WelmeTia.Omega.Data.Infrastructure.Interfaces;
 using WelmeTia.Omega.Data.Infrastructure.Models;
 
@@ -14,7 +15,7 @@ namespace WelmeTia.Omega.Data.Results
     {
         static readonly HashSet<string> WantedMessageTypes = new HashSet<string>
         {
-            "DVSNR", "DVRCC", "DVRCF", "DVRCS", "DVRFC", "DVRWM",
+            ReceivedMessageType.RaceIdentification, ReceivedMessageType.CompetitorResult, ReceivedMessageType.CompetitorResultThousands, ReceivedMessageType.DeleteResult, ReceivedMessageType.EndOfRankingTransfer, ReceivedMessageType.WindspeedResult,
         };
 
         public IEnumerable<ReceivedMessage> FilterUnwantedMessages(IEnumerable<ReceivedMessage> messagesToFilter)

@@ -154,15 +154,15 @@ namespace WelmeTia.Omega.Data.Results
 
         private IEventResultRepository GetResultRepository(EventResult eachEventResult)
         {
-            if (_configuration.DataSourceType == "OnlineAk")
+            if (_configuration.DataSourceType == DataSourceType.OnlineAk)
             {
                 return _onlineAkResultRepository;
             }
-            if (_configuration.DataSourceType == "Ak2")
+            if (_configuration.DataSourceType == DataSourceType.Ak2)
             {
                 return _ak2ResultRepository;
             }
-            if (_configuration.DataSourceType == "Automatic")
+            if (_configuration.DataSourceType == DataSourceType.Automatic)
             {
                 // In Automatic mode an identification of up to four characters goes to Ak2; longer
                 // or null ones go to OnlineAk.
@@ -227,29 +227,29 @@ namespace WelmeTia.Omega.Data.Results
             {
                 bool sendResults = false;
 
-                if (message.Type == "DVSNR")
+                if (message.Type == ReceivedMessageType.RaceIdentification)
                 {
                     // A DVSNR with no open event only starts one; a DVSNR that arrives while an
                     // event is open closes that event first, under its own identification.
                     sendResults = raceIdentificationMsg != null;
                 }
 
-                if (message.Type == "DVRWM")
+                if (message.Type == ReceivedMessageType.WindspeedResult)
                 {
                     windspeed = ParseWindspeedResult(message.Payload);
                 }
 
-                if (message.Type == "DVRCC" || message.Type == "DVRCS")
+                if (message.Type == ReceivedMessageType.CompetitorResult || message.Type == ReceivedMessageType.DeleteResult)
                 {
                     competitorResultMsgs.Add(message);
                 }
 
-                if (message.Type == "DVRCF")
+                if (message.Type == ReceivedMessageType.CompetitorResultThousands)
                 {
                     competitorResultThousandsMsgs.Add(message);
                 }
 
-                if (message.Type == "DVRFC")
+                if (message.Type == ReceivedMessageType.EndOfRankingTransfer)
                 {
                     sendResults = raceIdentificationMsg != null;
                 }
@@ -265,7 +265,7 @@ namespace WelmeTia.Omega.Data.Results
                     raceIdentificationMsg = null;
                 }
 
-                if (message.Type == "DVSNR")
+                if (message.Type == ReceivedMessageType.RaceIdentification)
                 {
                     // Started only after the open event, if any, has been sent above.
                     raceIdentificationMsg = message;
@@ -302,13 +302,13 @@ namespace WelmeTia.Omega.Data.Results
 
                 // A 7-character DVRCS holds the bib in characters 0-4 and the lane in 5-6, and
                 // marks that competitor for deletion.
-                if (message.Type == "DVRCS" && message.Payload.Length == 7)
+                if (message.Type == ReceivedMessageType.DeleteResult && message.Payload.Length == 7)
                 {
                     string bib = message.Payload.Substring(0, 5).Trim();
                     string lane = message.Payload.Substring(5, 2).Trim();
                     yield return new CompetitorResult(null, lane, bib, null, true);
                 }
-                else if (message.Type == "DVRCC" && message.Payload.Length == 22)
+                else if (message.Type == ReceivedMessageType.CompetitorResult && message.Payload.Length == 22)
                 {
                     string place = message.Payload.Substring(0, 3).Trim();
                     string bib = message.Payload.Substring(3, 5).Trim();
