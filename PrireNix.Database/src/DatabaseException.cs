@@ -32,7 +32,7 @@ namespace PrireNix.Database {
 			}
 			if(ProcedureParameters != null && ProcedureParameters.Length > 0) {
 				// Values are formatted with string.Format, so a null Value prints as empty text.
-				var parameters = string.Join(", ", ProcedureParameters.Select(p => { return string.Format("{0}: {1}", p.ParameterName, p.Value); })); 
+				var parameters = string.Join(", ", ProcedureParameters.Select(p => string.Format("{0}: {1}", p.ParameterName, p.Value))); 
 				s += "\n\nParameters: " + parameters; 
 			}
 			if(GenericType != null) {

@@ -50,9 +50,9 @@ namespace WelmeTia.Omega.Data.Events
             yield return GetProgramOfCompetitionEnd();
         }
 
-        private ResponseMessage GetNumberOfRacesMessage(int numerOfRaces)
+        private ResponseMessage GetNumberOfRacesMessage(int numberOfRaces)
         {
-            return new ResponseMessage(ResponseMessageType.NumberOfRaces, numerOfRaces.ToString().PadLeft(6));
+            return new ResponseMessage(ResponseMessageType.NumberOfRaces, numberOfRaces.ToString().PadLeft(6));
         }
 
         private ResponseMessage GetProgramOfCompetitionEnd()
