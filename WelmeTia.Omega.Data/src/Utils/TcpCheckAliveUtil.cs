@@ -17,9 +17,10 @@ namespace WelmeTia.Omega.Data.Utils
         {
             var ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
             var tcpConnections = ipGlobalProperties.GetActiveTcpConnections();
+            var remoteEndPoint = GetRemoteEndPoint(client);
 
             var state = tcpConnections.Where(x => x.LocalEndPoint.Equals(client.Client.LocalEndPoint)
-                                                  && x.RemoteEndPoint.Equals(GetRemoteEndPoint(client))).ToArray();
+                                                  && x.RemoteEndPoint.Equals(remoteEndPoint)).ToArray();
 
             return state.Length == 0
                 ? null
